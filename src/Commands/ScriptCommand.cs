@@ -133,7 +133,7 @@ public class ScriptCommand : AsyncCommand<ScriptSettings>
                     ModuleKind.Trigger => dirs.Triggers,
                     _ => settings.OutputFolder
                 };
-                var body = ModuleApplier.BuildScript(m, createIfNotExists: false);
+                var body = ModuleApplier.BuildScript(m, useCreateOrAlter: false);
                 await File.WriteAllTextAsync(Path.Combine(baseDir, Sanitize($"{m.Schema}.{m.Name}.sql")), body, System.Text.Encoding.UTF8, cancellationToken);
             }
 

@@ -305,7 +305,15 @@ public class CustomDataTransferService
     }
 }
 
+/// <summary>
+/// Wraps a transfer failure with the side ("Source" or "Destination") that raised it.
+/// </summary>
 public class TransferSideException : Exception
 {
+    public TransferSideException(string side, Exception inner) : base(inner.Message, inner)
+    {
+        Side = side;
+    }
+
     public string Side { get; }
 }

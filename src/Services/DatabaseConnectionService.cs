@@ -1,6 +1,7 @@
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using SqlCopy.Configuration;
+using ConnectionSettings = SqlCopy.Configuration.ConnectionSettings;
 using SqlCopy.Services.Interfaces;
 
 namespace SqlCopy.Services;

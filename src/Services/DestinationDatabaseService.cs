@@ -2,6 +2,7 @@ using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Serilog;
 using SqlCopy.Configuration;
+using ConnectionSettings = SqlCopy.Configuration.ConnectionSettings;
 
 namespace SqlCopy.Services;
 

@@ -4,20 +4,20 @@ using SqlCopy.Models;
 namespace SqlCopy.Services.Interfaces;
 
 /// <summary>
-/// Interface for script execution service
+/// Service for executing SQL scripts on a destination server.
 /// </summary>
 public interface IScriptExecutionService
 {
     /// <summary>
-    /// Executes scripts from a local folder against a server
+    /// Execute all SQL scripts from a folder.
     /// </summary>
-    /// <param name="destinationServer">Destination server</param>
-    /// <param name="databaseName">Destination database name</param>
-    /// <param name="scriptsFolder">Source scripts folder</param>
-    /// <param name="continueOnError">Whether to continue on errors</param>
-    /// <param name="progress">Progress reporter</param>
-    /// <param name="cancellationToken">Cancellation token</param>
-    /// <returns>Execution result</returns>
+    /// <param name="destinationServer">Destination SQL Server.</param>
+    /// <param name="databaseName">Target database name.</param>
+    /// <param name="scriptsFolder">Folder containing SQL scripts.</param>
+    /// <param name="continueOnError">Whether to continue on individual script errors.</param>
+    /// <param name="progress">Progress reporter.</param>
+    /// <param name="cancellationToken">Cancellation token.</param>
+    /// <returns>Result of script execution.</returns>
     Task<CopyResult> ExecuteScriptsAsync(
         Server destinationServer,
         string databaseName,
