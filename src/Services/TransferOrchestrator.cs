@@ -158,12 +158,10 @@ public class TransferOrchestrator
 
             progress.ReportPhase("Dropping destination objects", present.Count);
 
-            // Modules first, since they may be bound to the tables.
-            foreach (var m in present.Where(o => !o.IsTable).OrderBy(DropRank))
-            {
-                var kind = m.IsTrigger ? "TRIGGER" : m.IsStoredProcedure ? "PROCEDURE" : m.IsView ? "VIEW" : "FUNCTION";
-                await RunOneAsync(Name(m), ObjectType(m), $"DROP {kind} {Quote(m)}", "Drop");
-            }
+            // Triggers, procedures and views first, since they may be bound to the tables; functions
+            // after the tables, whose computed columns may call them.
+            foreach (var m in present.Where(o => !o.IsTable && !o.IsFunction).OrderBy(DropRank))
+                await DropModuleAsync(m);
 
             // Tables children before parents, by the destination's own foreign keys.
             var byName = present.Where(o => o.IsTable).ToDictionary(Name, StringComparer.OrdinalIgnoreCase);
@@ -176,11 +174,19 @@ public class TransferOrchestrator
                         presentTables.Remove(name);
                 }
             }
+            foreach (var m in present.Where(o => o.IsFunction))
+                await DropModuleAsync(m);
             return presentTables;
         }
 
+        private async Task DropModuleAsync(DbObjectInfo m)
+        {
+            var kind = m.IsTrigger ? "TRIGGER" : m.IsStoredProcedure ? "PROCEDURE" : m.IsView ? "VIEW" : "FUNCTION";
+            await RunOneAsync(Name(m), ObjectType(m), $"DROP {kind} {Quote(m)}", "Drop");
+        }
+
         private static int DropRank(DbObjectInfo o) =>
-            o.IsTrigger ? 0 : o.IsStoredProcedure ? 1 : o.IsView ? 2 : 3;
+            o.IsTrigger ? 0 : o.IsStoredProcedure ? 1 : 2;
 
         /// <summary>
         /// Creates the source's schemas (when missing) and the alias types the destination lacks.
