@@ -252,7 +252,8 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
         for (int i = 0; i < n; i++)
         {
             var name = item[i] is { Star: false } it ? (it.Name != "" || it.Hint != null || decls[i] == null ? it.Name : r.GetName(i)) : r.GetName(i);
-            if (decls[i] is { } d) { set.Columns.Add(new ResultColumn(name, d.Type, d.Nullable, d.Identity)); continue; }
+            // An outer join can bring NULLs into a NOT NULL column; the result column is then nullable.
+            if (decls[i] is { } d) { set.Columns.Add(new ResultColumn(name, d.Type, d.Nullable || raw.Any(row => row[i] == null), d.Identity)); continue; }
             var type = item[i]?.Hint ?? Infer(raw, i);
             set.Columns.Add(new ResultColumn(name, type));
         }
