@@ -14,8 +14,8 @@ public partial class CopyRowsConfigLoader
 
     /// <summary>
     /// Loads the file; a --var value replaces the YAML variable of the same name (names ignore
-    /// case). Throws InvalidOperationException naming the problem when there are no tables, a table
-    /// has no name, or a placeholder has no variable.
+    /// case). Throws InvalidOperationException naming the problem when there are no tables or a
+    /// placeholder has no variable.
     /// </summary>
     public CopyRowsConfig Load(string path, IReadOnlyDictionary<string, string>? cliVars = null)
     {
@@ -36,11 +36,8 @@ public partial class CopyRowsConfigLoader
         if (config.Tables == null || config.Tables.Count == 0)
             throw new InvalidOperationException($"Config file '{path}' has no tables");
 
-        for (var i = 0; i < config.Tables.Count; i++)
+        foreach (var table in config.Tables)
         {
-            var table = config.Tables[i];
-            if (string.IsNullOrWhiteSpace(table.Name))
-                throw new InvalidOperationException($"Table entry {i + 1} in '{path}' has no name");
             if (string.IsNullOrEmpty(table.Where)) continue;
 
             table.Where = PlaceholderRegex().Replace(table.Where, m =>
