@@ -68,8 +68,8 @@ public interface ISqlEngine
 
     /// <summary>
     /// Stores bulk-loaded rows in a table ("[schema].[table]" as the client names it). Values follow
-    /// the ResultSet conventions. Without keepIdentity the identity column is generated.
+    /// the ResultSet conventions. A listed identity column keeps its values; one not listed is generated.
     /// Throws SqlServerError when a constraint is broken; then no row of the call is kept.
     /// </summary>
-    void BulkInsert(Session session, string table, IReadOnlyList<string> columns, IReadOnlyList<object?[]> rows, bool keepIdentity);
+    void BulkInsert(Session session, string table, IReadOnlyList<string> columns, IReadOnlyList<object?[]> rows);
 }

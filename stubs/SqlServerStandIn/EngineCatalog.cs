@@ -23,34 +23,34 @@ internal sealed class Db : IDisposable
     public const string DefaultCollation = "SQL_Latin1_General_CP1_CI_AS";
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-    private const string Obj = "name sysname, object_id int, principal_id int=NULL, schema_id int, parent_object_id int=0, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime, is_ms_shipped bit, is_published bit, is_schema_published bit";
-    private const string Col = "object_id int, name sysname, column_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit, is_ansi_padded bit, is_rowguidcol bit, is_identity bit, is_computed bit, is_filestream bit, is_replicated bit, is_non_sql_subscribed bit, is_merge_published bit, is_dts_replicated bit, is_xml_document bit, xml_collection_id int=0, default_object_id int=0, rule_object_id int=0, is_sparse bit, is_column_set bit, generated_always_type tinyint=0, generated_always_type_desc nvarchar(60)='NOT_APPLICABLE', encryption_type int, encryption_type_desc nvarchar(64), encryption_algorithm_name sysname, column_encryption_key_id int, column_encryption_key_database_name sysname, is_hidden bit, is_masked bit, graph_type int, graph_type_desc nvarchar(60)";
+    private const string Obj = "name sysname, object_id int, principal_id int=NULL, schema_id int, parent_object_id int=0, type char(2), type_desc nvarchar(60), create_date datetime, modify_date datetime, is_ms_shipped bit";
+    private const string Col = "object_id int, name sysname, column_id int, system_type_id tinyint, user_type_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit, is_ansi_padded bit, is_identity bit, is_computed bit, default_object_id int=0";
 
     /// <summary>The catalog views the stand-in keeps, with their columns ("name type[=default]"; bits default to 0).</summary>
     public static readonly Dictionary<string, string> CatalogViews = new(StringComparer.OrdinalIgnoreCase)
     {
         ["objects"] = Obj,
-        ["tables"] = Obj + ", lob_data_space_id int=0, filestream_data_space_id int, max_column_id_used int=0, lock_on_bulk_load bit, uses_ansi_nulls bit=1, is_replicated bit, has_replication_filter bit, is_merge_published bit, is_sync_tran_subscribed bit, has_unchecked_assembly_data bit, text_in_row_limit int=0, large_value_types_out_of_row bit, is_tracked_by_cdc bit, lock_escalation tinyint=0, lock_escalation_desc nvarchar(60)='TABLE', is_filetable bit, is_memory_optimized bit, durability tinyint=0, durability_desc nvarchar(60)='SCHEMA_AND_DATA', temporal_type tinyint=0, temporal_type_desc nvarchar(60)='NON_TEMPORAL_TABLE', history_table_id int, is_remote_data_archive_enabled bit, is_external bit, is_node bit, is_edge bit",
-        ["views"] = Obj + ", is_replicated bit, has_replication_filter bit, has_opaque_metadata bit, has_unchecked_assembly_data bit, with_check_option bit, is_date_correlation_view bit, is_tracked_by_cdc bit",
-        ["procedures"] = Obj + ", is_auto_executed bit, is_execution_replicated bit, is_repl_serializable_only bit, skips_repl_constraints bit",
-        ["triggers"] = "name sysname, object_id int, parent_class tinyint=1, parent_class_desc nvarchar(60)='OBJECT_OR_COLUMN', parent_id int, type char(2)='TR', type_desc nvarchar(60)='SQL_TRIGGER', create_date datetime, modify_date datetime, is_ms_shipped bit, is_disabled bit, is_not_for_replication bit, is_instead_of_trigger bit",
-        ["key_constraints"] = Obj + ", unique_index_id int, is_system_named bit, is_enforced bit=1",
-        ["check_constraints"] = Obj + ", is_disabled bit, is_not_for_replication bit, is_not_trusted bit, parent_column_id int=0, definition nvarchar(max), uses_database_collation bit=1, is_system_named bit",
+        ["tables"] = Obj + ", max_column_id_used int=0, uses_ansi_nulls bit=1, lock_escalation_desc nvarchar(60)='TABLE', is_memory_optimized bit, temporal_type tinyint=0",
+        ["views"] = Obj,
+        ["procedures"] = Obj,
+        ["triggers"] = "name sysname, object_id int, parent_id int, type char(2)='TR', type_desc nvarchar(60)='SQL_TRIGGER', create_date datetime, modify_date datetime, is_ms_shipped bit, is_disabled bit, is_not_for_replication bit, is_instead_of_trigger bit",
+        ["key_constraints"] = Obj + ", unique_index_id int, is_system_named bit",
+        ["check_constraints"] = Obj + ", is_disabled bit, is_not_for_replication bit, parent_column_id int=0, definition nvarchar(max), is_system_named bit",
         ["default_constraints"] = Obj + ", parent_column_id int, definition nvarchar(max), is_system_named bit",
-        ["foreign_keys"] = Obj + ", referenced_object_id int, key_index_id int, is_disabled bit, is_not_for_replication bit, is_not_trusted bit, delete_referential_action tinyint=0, delete_referential_action_desc nvarchar(60)='NO_ACTION', update_referential_action tinyint=0, update_referential_action_desc nvarchar(60)='NO_ACTION', is_system_named bit",
+        ["foreign_keys"] = Obj + ", referenced_object_id int, key_index_id int, is_disabled bit, is_not_for_replication bit, delete_referential_action tinyint=0, delete_referential_action_desc nvarchar(60)='NO_ACTION', update_referential_action tinyint=0, update_referential_action_desc nvarchar(60)='NO_ACTION', is_system_named bit",
         ["foreign_key_columns"] = "constraint_object_id int, constraint_column_id int, parent_object_id int, parent_column_id int, referenced_object_id int, referenced_column_id int",
         ["schemas"] = "name sysname, schema_id int, principal_id int",
-        ["database_principals"] = "name sysname, principal_id int, type char(1), type_desc nvarchar(60), default_schema_name sysname, create_date datetime, modify_date datetime, owning_principal_id int, sid varbinary(85), is_fixed_role bit, authentication_type int=0, authentication_type_desc nvarchar(60)='NONE', default_language_name sysname, default_language_lcid int, allow_encrypted_value_modifications bit",
-        ["types"] = "name sysname, system_type_id tinyint, user_type_id int, schema_id int=4, principal_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit=1, is_user_defined bit, is_assembly_type bit, default_object_id int=0, rule_object_id int=0, is_table_type bit",
+        ["database_principals"] = "name sysname, principal_id int, type char(1), type_desc nvarchar(60)",
+        ["types"] = "name sysname, system_type_id tinyint, user_type_id int, schema_id int=4, principal_id int, max_length smallint, precision tinyint, scale tinyint, collation_name sysname, is_nullable bit=1, is_user_defined bit, default_object_id int=0, is_table_type bit",
         ["columns"] = Col,
-        ["computed_columns"] = Col + ", uses_database_collation bit=1, is_persisted bit, definition nvarchar(max)",
+        ["computed_columns"] = Col + ", is_persisted bit, definition nvarchar(max)",
         ["identity_columns"] = Col + ", seed_value bigint, increment_value bigint, last_value bigint, is_not_for_replication bit",
-        ["indexes"] = "object_id int, name sysname, index_id int, type tinyint, type_desc nvarchar(60), is_unique bit, data_space_id int=1, ignore_dup_key bit, is_primary_key bit, is_unique_constraint bit, fill_factor tinyint=0, is_padded bit, is_disabled bit, is_hypothetical bit, is_ignored_in_optimization bit, allow_row_locks bit=1, allow_page_locks bit=1, has_filter bit, filter_definition nvarchar(max), compression_delay int, suppress_dup_key_messages bit, auto_created bit, optimize_for_sequential_key bit",
-        ["index_columns"] = "object_id int, index_id int, index_column_id int, column_id int, key_ordinal tinyint, partition_ordinal tinyint=0, is_descending_key bit, is_included_column bit, column_store_order_ordinal tinyint=0",
-        ["data_spaces"] = "name sysname, data_space_id int, type char(2), type_desc nvarchar(60), is_default bit, is_system bit",
-        ["sql_modules"] = "object_id int, definition nvarchar(max), uses_ansi_nulls bit, uses_quoted_identifier bit, is_schema_bound bit, uses_database_collation bit=1, is_recompiled bit, null_on_null_input bit, execute_as_principal_id int, uses_native_compilation bit, inline_type bit, is_inlineable bit",
-        ["sql_expression_dependencies"] = "referencing_id int, referencing_minor_id int=0, referencing_class tinyint=1, referencing_class_desc nvarchar(60)='OBJECT_OR_COLUMN', is_schema_bound_reference bit, referenced_class tinyint=1, referenced_class_desc nvarchar(60)='OBJECT_OR_COLUMN', referenced_server_name sysname, referenced_database_name sysname, referenced_schema_name sysname, referenced_entity_name sysname, referenced_id int, referenced_minor_id int=0, is_caller_dependent bit, is_ambiguous bit",
-        ["partitions"] = "partition_id bigint, object_id int, index_id int, partition_number int=1, hobt_id bigint, rows bigint, filestream_filegroup_id smallint=0, data_compression tinyint=0, data_compression_desc nvarchar(60)='NONE'",
+        ["indexes"] = "object_id int, name sysname, index_id int, type tinyint, type_desc nvarchar(60), is_unique bit, data_space_id int=1, is_primary_key bit, is_unique_constraint bit, is_disabled bit, is_hypothetical bit, has_filter bit, filter_definition nvarchar(max)",
+        ["index_columns"] = "object_id int, index_id int, index_column_id int, column_id int, key_ordinal tinyint, is_descending_key bit, is_included_column bit",
+        ["data_spaces"] = "name sysname, data_space_id int, type char(2), type_desc nvarchar(60), is_default bit",
+        ["sql_modules"] = "object_id int, definition nvarchar(max), uses_ansi_nulls bit, uses_quoted_identifier bit, is_schema_bound bit, null_on_null_input bit, execute_as_principal_id int",
+        ["sql_expression_dependencies"] = "referencing_id int, referencing_minor_id int=0, is_schema_bound_reference bit, referenced_database_name sysname, referenced_schema_name sysname, referenced_entity_name sysname, referenced_id int, is_caller_dependent bit, is_ambiguous bit",
+        ["partitions"] = "partition_id bigint, object_id int, index_id int, hobt_id bigint, rows bigint",
         ["allocation_units"] = "allocation_unit_id bigint, type tinyint, type_desc nvarchar(60), container_id bigint, data_space_id int=1, total_pages bigint, used_pages bigint, data_pages bigint",
     };
 
@@ -109,23 +109,10 @@ internal sealed class Db : IDisposable
             }
             Exec($"CREATE INDEX {Q("sys.columns:ix")} ON {Q("sys.columns")} (object_id)");
             Exec($"CREATE INDEX {Q("sys.objects:ix")} ON {Q("sys.objects")} (object_id)");
-            var now = Now();
             foreach (var (name, id) in new[] { ("dbo", 1), ("guest", 2), ("INFORMATION_SCHEMA", 3), ("sys", 4) })
             {
                 Insert("schemas", ("name", name), ("schema_id", id), ("principal_id", id));
-                Insert("database_principals", ("name", name), ("principal_id", id), ("type", "S"), ("type_desc", "SQL_USER"),
-                    ("default_schema_name", id == 1 ? "dbo" : null), ("create_date", now), ("modify_date", now),
-                    ("authentication_type", id == 1 ? 1 : 0), ("authentication_type_desc", id == 1 ? "INSTANCE" : "NONE"));
-            }
-            Insert("database_principals", ("name", "public"), ("principal_id", 0), ("type", "R"), ("type_desc", "DATABASE_ROLE"),
-                ("create_date", now), ("modify_date", now), ("owning_principal_id", 1));
-            string[] roles = ["db_owner", "db_accessadmin", "db_securityadmin", "db_ddladmin", "", "db_backupoperator", "db_datareader", "db_datawriter", "db_denydatareader", "db_denydatawriter"];
-            for (int i = 0; i < roles.Length; i++)
-            {
-                if (roles[i] == "") continue;
-                Insert("schemas", ("name", roles[i]), ("schema_id", 16384 + i), ("principal_id", 16384 + i));
-                Insert("database_principals", ("name", roles[i]), ("principal_id", 16384 + i), ("type", "R"), ("type_desc", "DATABASE_ROLE"),
-                    ("create_date", now), ("modify_date", now), ("owning_principal_id", 1), ("is_fixed_role", 1));
+                Insert("database_principals", ("name", name), ("principal_id", id), ("type", "S"), ("type_desc", "SQL_USER"));
             }
             foreach (var t in TypeInfo.System)
                 Insert("types", ("name", t.Name), ("system_type_id", t.Id), ("user_type_id", t.Name == "sysname" ? 256 : t.Id),

@@ -13,13 +13,13 @@ public sealed partial class SqliteEngine
         public bool? Nullable;
         public (long Seed, long Increment)? Identity;
         public string? Collation, Default, DefaultName, Computed;
-        public bool Persisted, RowGuid;
+        public bool Persisted;
         public int Id;
         public (int Start, int End) ComputedRange;
     }
 
     private sealed record KeyDef(string? Name, bool Primary, bool? Clustered, List<(string Col, bool Desc)> Cols);
-    private sealed record CheckDef(string? Name, string Definition, string? Column, bool NotForReplication);
+    private sealed record CheckDef(string? Name, string Definition);
     private sealed record FkDef(string? Name, List<string> Cols, List<string> RefName, List<string>? RefCols, string OnDelete, string OnUpdate, bool NotForReplication);
     private sealed record DefaultDef(string? Name, string Definition, string Column);
 
@@ -28,7 +28,6 @@ public sealed partial class SqliteEngine
         public List<KeyDef> Keys = [];
         public List<CheckDef> Checks = [];
         public List<FkDef> ForeignKeys = [];
-        public List<DefaultDef> Defaults = [];
     }
 
     private StatementResult? Ddl(Batch b, int s, int e)
@@ -60,7 +59,7 @@ public sealed partial class SqliteEngine
         var t = b.T;
         if (i >= e || !t[i].IsName) throw Translator.Syntax(t[Math.Min(i, e - 1)]);
         var name = t[i].Value;
-        if (i + 1 < e && !(t[i + 1].Is("COLLATE") && i + 3 == e)) throw Translator.Unsupported("CREATE DATABASE options");
+        if (i + 1 < e) throw Translator.Unsupported("CREATE DATABASE options");
         if (name.Length == 0 || name.Length > 128 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.StartsWith('.'))
             throw new SqlServerError(102, $"Incorrect syntax near '{name}'.", 15);
         if (dbs.ContainsKey(name)) throw new SqlServerError(1801, $"Database '{name}' already exists. Choose a different database name.");
@@ -74,16 +73,10 @@ public sealed partial class SqliteEngine
         var db = CurrentDb(b);
         if (i >= e || !t[i].IsName) throw Translator.Syntax(t[Math.Min(i, e - 1)]);
         var name = t[i].Value;
-        var owner = 1;
-        if (i + 1 < e)
-        {
-            if (!t[i + 1].Is("AUTHORIZATION") || i + 3 != e) throw Translator.Unsupported("CREATE SCHEMA with schema elements");
-            owner = db.Scalar("SELECT principal_id FROM \"sys.database_principals\" WHERE name = $n", ("$n", t[i + 2].Value)) is long p ? (int)p
-                : throw new SqlServerError(15151, $"Cannot find the user '{t[i + 2].Value}', because it does not exist or you do not have permission.");
-        }
+        if (i + 1 < e) throw Translator.Unsupported("CREATE SCHEMA options");
         if (db.SchemaId(name) != null) throw new SqlServerError(2714, $"There is already an object named '{name}' in the database.");
-        var id = Math.Max(5, (int)((db.Scalar("SELECT MAX(schema_id) FROM \"sys.schemas\" WHERE schema_id < 16384") as long? ?? 0) + 1));
-        db.Insert("schemas", ("name", name), ("schema_id", id), ("principal_id", owner));
+        var id = Math.Max(5, (int)((db.Scalar("SELECT MAX(schema_id) FROM \"sys.schemas\"") as long? ?? 0) + 1));
+        db.Insert("schemas", ("name", name), ("schema_id", id), ("principal_id", 1));
         return null;
     }
 
@@ -109,7 +102,7 @@ public sealed partial class SqliteEngine
         var id = Math.Max(257, (int)((db.Scalar("SELECT MAX(user_type_id) FROM \"sys.types\"") as long? ?? 0) + 1));
         db.Insert("types", ("name", parts[^1]), ("system_type_id", type.SystemTypeId), ("user_type_id", id), ("schema_id", schemaId),
             ("max_length", type.MaxLength), ("precision", type.Precision), ("scale", type.Scale),
-            ("collation_name", type.IsText && type.Name != "xml" ? Db.DefaultCollation : null), ("is_nullable", nullable ? 1 : 0), ("is_user_defined", 1));
+            ("collation_name", type.IsText ? Db.DefaultCollation : null), ("is_nullable", nullable ? 1 : 0), ("is_user_defined", 1));
         return null;
     }
 
@@ -150,8 +143,8 @@ public sealed partial class SqliteEngine
         var cons = new Constraints();
         foreach (var (es, ee) in Lexer.SplitCommas(t, i + 1, close))
         {
-            if (IsConstraintStart(t[es])) ParseTableConstraint(b, db, es, ee, cons, false);
-            else cols.Add(ParseColumn(b, db, es, ee, cons));
+            if (IsConstraintStart(t[es])) ParseTableConstraint(b, db, es, ee, cons);
+            else cols.Add(ParseColumn(b, db, es, ee));
         }
         Trailer(t, close + 1, e);
         if (cols.Count == 0) throw new SqlServerError(102, "Incorrect syntax near ')'.", 15);
@@ -176,12 +169,11 @@ public sealed partial class SqliteEngine
                 defs.Add(AddColumnRows(b, db, id, cols[k], cols));
             }
             db.Exec($"CREATE TABLE {Db.Q(schema + "." + name)} ({string.Join(", ", defs)})");
-            foreach (var key in cons.Keys) AddKey(db, id, key, creating: true);
+            foreach (var key in cons.Keys) AddKey(db, id, key);
             if (db.Scalar("SELECT COUNT(*) FROM \"sys.indexes\" WHERE object_id = $i AND index_id = 1", ("$i", id)) is 0L)
                 db.Insert("indexes", ("object_id", id), ("name", null), ("index_id", 0), ("type", 0), ("type_desc", "HEAP"));
             foreach (var c in cols.Where(c => c.Default != null))
                 AddDefault(db, id, new DefaultDef(c.DefaultName, c.Default!, c.Name));
-            foreach (var d in cons.Defaults) AddDefault(db, id, d);
             foreach (var c in cons.Checks) AddCheck(db, id, c);
             foreach (var f in cons.ForeignKeys) AddForeignKey(b, db, id, f);
         });
@@ -190,24 +182,17 @@ public sealed partial class SqliteEngine
 
     private static void Trailer(List<Token> t, int i, int e)
     {
-        while (i < e)
-        {
-            if ((t[i].Is("ON") || t[i].Is("TEXTIMAGE_ON")) && i + 1 < e)
-            {
-                if (!t[i + 1].Value.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase) && !t[i + 1].Value.Equals("default", StringComparison.OrdinalIgnoreCase))
-                    throw new SqlServerError(1921, $"Invalid filegroup '{t[i + 1].Value}' specified.");
-                i += 2;
-            }
-            else if (t[i].Is("WITH") && i + 1 < e && t[i + 1].IsOp("(")) i = Lexer.Match(t, i + 1, e) + 1;
-            else throw Translator.Syntax(t[i]);
-        }
+        if (i == e) return;
+        if (!t[i].Is("ON") || i + 2 != e) throw Translator.Syntax(t[i]);
+        if (!t[i + 1].Value.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase) && !t[i + 1].Value.Equals("default", StringComparison.OrdinalIgnoreCase))
+            throw new SqlServerError(1921, $"Invalid filegroup '{t[i + 1].Value}' specified.");
     }
 
     private static bool IsConstraintStart(Token k) =>
-        k.Is("CONSTRAINT") || k.Is("PRIMARY") || k.Is("UNIQUE") || k.Is("CHECK") || k.Is("FOREIGN") || k.Is("INDEX") || k.Is("DEFAULT");
+        k.Is("CONSTRAINT") || k.Is("PRIMARY") || k.Is("UNIQUE") || k.Is("CHECK") || k.Is("FOREIGN");
 
-    /// <summary>Reads a column definition; its inline constraints go to cons.</summary>
-    private ColDef ParseColumn(Batch b, Db db, int s, int e, Constraints cons)
+    /// <summary>Reads a column definition.</summary>
+    private ColDef ParseColumn(Batch b, Db db, int s, int e)
     {
         var t = b.T;
         var tr = NewTranslator(b, db);
@@ -233,7 +218,6 @@ public sealed partial class SqliteEngine
             int typeEnd = k;
             tr.Chain(ref typeEnd, e);
             if (typeEnd < e && t[typeEnd].IsOp("(")) typeEnd = Lexer.Match(t, typeEnd, e) + 1;
-            if (typeEnd < e && (t[typeEnd].Is("VARYING") || t[typeEnd].Is("PRECISION"))) typeEnd++;
             bool? aliasNullable = null;
             col.Type = tr.ParseTypeInfo(k, typeEnd, (sc, n) =>
             {
@@ -272,19 +256,12 @@ public sealed partial class SqliteEngine
                     col.Nullable = false;
                     k += 2;
                     continue;
-                case "NOT" when k + 2 < e && t[k + 1].Is("FOR"):
-                    k += 3;
-                    continue;
                 case "NULL":
                     col.Nullable = true;
                     k++;
                     continue;
                 case "PERSISTED":
                     col.Persisted = true;
-                    k++;
-                    continue;
-                case "ROWGUIDCOL":
-                    col.RowGuid = true;
                     k++;
                     continue;
                 case "CONSTRAINT":
@@ -301,54 +278,11 @@ public sealed partial class SqliteEngine
                         if (k + 1 < e && t[k].Is("WITH") && t[k + 1].Is("VALUES")) k += 2;
                         continue;
                     }
-                case "PRIMARY" or "UNIQUE":
-                    {
-                        k += w == "PRIMARY" ? 2 : 1;
-                        bool? clustered = null;
-                        if (k < e && (t[k].Is("CLUSTERED") || t[k].Is("NONCLUSTERED"))) clustered = t[k++].Is("CLUSTERED");
-                        bool desc = false;
-                        if (k < e && (t[k].Is("ASC") || t[k].Is("DESC"))) desc = t[k++].Is("DESC");
-                        k = SkipIndexOptions(t, k, e);
-                        cons.Keys.Add(new KeyDef(pending, w == "PRIMARY", clustered, [(col.Name, desc)]));
-                        pending = null;
-                        continue;
-                    }
-                case "CHECK":
-                    {
-                        k++;
-                        bool nfr = false;
-                        if (k + 2 < e && t[k].Is("NOT") && t[k + 1].Is("FOR")) { nfr = true; k += 3; }
-                        var close = Lexer.Match(t, k, e);
-                        cons.Checks.Add(new CheckDef(pending, Wrap(t, b.Text, k, close + 1), col.Name, nfr));
-                        pending = null;
-                        k = close + 1;
-                        continue;
-                    }
-                case "FOREIGN" or "REFERENCES":
-                    {
-                        if (w == "FOREIGN") k += 2;
-                        cons.ForeignKeys.Add(ParseReferences(b, db, ref k, e, pending, [col.Name]));
-                        pending = null;
-                        continue;
-                    }
-                case "SPARSE" or "FILESTREAM" or "MASKED" or "ENCRYPTED" or "GENERATED" or "HIDDEN":
-                    throw Translator.Unsupported($"{w} columns");
             }
             throw Translator.Syntax(t[k]);
         }
         if (col.Computed == null && col.Type == null) throw Translator.Syntax(t[s]);
         return col;
-    }
-
-    private static int SkipIndexOptions(List<Token> t, int k, int e)
-    {
-        while (k < e)
-        {
-            if (t[k].Is("WITH") && k + 1 < e && t[k + 1].IsOp("(")) k = Lexer.Match(t, k + 1, e) + 1;
-            else if (t[k].Is("ON") && k + 1 < e && !t[k + 1].IsOp("(") && !t[k + 1].Is("DELETE") && !t[k + 1].Is("UPDATE")) k += 2;
-            else break;
-        }
-        return k;
     }
 
     /// <summary>The end of a DEFAULT expression: a parenthesized group, a literal or a function call.</summary>
@@ -381,8 +315,8 @@ public sealed partial class SqliteEngine
         return number ? "((" + core + "))" : "(" + core + ")";
     }
 
-    /// <summary>Reads a table-level constraint (or, in ALTER TABLE, a DEFAULT ... FOR column).</summary>
-    private void ParseTableConstraint(Batch b, Db db, int s, int e, Constraints cons, bool alter)
+    /// <summary>Reads a table-level constraint.</summary>
+    private void ParseTableConstraint(Batch b, Db db, int s, int e, Constraints cons)
     {
         var t = b.T;
         string? name = null;
@@ -399,18 +333,16 @@ public sealed partial class SqliteEngine
                     if (k < e && (t[k].Is("CLUSTERED") || t[k].Is("NONCLUSTERED"))) clustered = t[k++].Is("CLUSTERED");
                     var close = Lexer.Match(t, k, e);
                     var cols = Lexer.SplitCommas(t, k + 1, close).Select(c => (t[c.Start].Value, c.End - c.Start > 1 && t[c.End - 1].Is("DESC"))).ToList();
-                    if (SkipIndexOptions(t, close + 1, e) != e) throw Translator.Syntax(t[close + 1]);
+                    if (close + 1 != e) throw Translator.Syntax(t[close + 1]);
                     cons.Keys.Add(new KeyDef(name, w == "PRIMARY", clustered, cols));
                     return;
                 }
             case "CHECK":
                 {
                     k++;
-                    bool nfr = false;
-                    if (k + 2 < e && t[k].Is("NOT") && t[k + 1].Is("FOR")) { nfr = true; k += 3; }
                     var close = Lexer.Match(t, k, e);
                     if (close + 1 != e) throw Translator.Syntax(t[close + 1]);
-                    cons.Checks.Add(new CheckDef(name, Wrap(t, b.Text, k, close + 1), null, nfr));
+                    cons.Checks.Add(new CheckDef(name, Wrap(t, b.Text, k, close + 1)));
                     return;
                 }
             case "FOREIGN":
@@ -423,15 +355,6 @@ public sealed partial class SqliteEngine
                     if (k != e) throw Translator.Syntax(t[k]);
                     return;
                 }
-            case "DEFAULT" when alter:
-                {
-                    var end = ExpressionEnd(t, k + 1, e);
-                    if (end + 2 > e || !t[end].Is("FOR")) throw Translator.Syntax(t[Math.Min(end, e - 1)]);
-                    cons.Defaults.Add(new DefaultDef(name, NormalizeDefault(t, b.Text, k + 1, end), t[end + 1].Value));
-                    return;
-                }
-            case "INDEX":
-                throw Translator.Unsupported("Inline INDEX in CREATE TABLE");
         }
         throw Translator.Syntax(t[k]);
     }
@@ -496,12 +419,12 @@ public sealed partial class SqliteEngine
         if (col.Identity != null) col.Nullable ??= false;
         var nullable = col.Nullable ?? true;
         if (col.Identity != null && nullable) throw new SqlServerError(8147, $"Could not create IDENTITY attribute on nullable column '{col.Name}', table '{tableId}'.");
-        var collation = col.Type.IsText && col.Type.Name != "xml" ? col.Collation ?? Db.DefaultCollation : null;
+        var collation = col.Type.IsText ? col.Collation ?? Db.DefaultCollation : null;
         if (col.Collation != null && !col.Type.IsText) throw new SqlServerError(447, $"Expression type {col.Type.Name} is invalid for COLLATE clause.");
         (string, object?)[] common = [("object_id", tableId), ("name", col.Name), ("column_id", col.Id), ("system_type_id", col.Type.SystemTypeId),
             ("user_type_id", col.Type.UserTypeId), ("max_length", col.Type.MaxLength), ("precision", col.Type.Precision), ("scale", col.Type.Scale),
             ("collation_name", collation), ("is_nullable", nullable ? 1 : 0), ("is_ansi_padded", col.Type.IsText || col.Type.IsBinary ? 1 : 0),
-            ("is_rowguidcol", col.RowGuid ? 1 : 0), ("is_identity", col.Identity != null ? 1 : 0), ("is_computed", col.Computed != null ? 1 : 0)];
+            ("is_identity", col.Identity != null ? 1 : 0), ("is_computed", col.Computed != null ? 1 : 0)];
         db.Insert("columns", common);
         if (col.Identity is { } id)
             db.Insert("identity_columns", common.Concat([("seed_value", (object?)id.Seed), ("increment_value", id.Increment)]).ToArray());
@@ -526,19 +449,9 @@ public sealed partial class SqliteEngine
             {
                 if (parts.Count >= 2 && FindObject(db, parts[^2], parts[^1]) is { Type: "FN" } fn)
                     return FunctionOf(db, fn.Id).Returns;
-                if (parts.Count == 1 && parts[0].ToUpperInvariant() is "CAST" or "CONVERT")
-                {
-                    if (parts[0].Equals("CAST", StringComparison.OrdinalIgnoreCase))
-                    {
-                        for (int x = e - 2; x > i; x--)
-                            if (t[x].Is("AS")) return NewTranslator(b, db).ParseTypeInfo(x + 1, e - 1);
-                    }
-                    else
-                    {
-                        var args = Lexer.SplitCommas(t, i + 1, e - 1);
-                        return NewTranslator(b, db).ParseTypeInfo(args[0].Start, args[0].End);
-                    }
-                }
+                if (parts.Count == 1 && parts[0].Equals("CAST", StringComparison.OrdinalIgnoreCase))
+                    for (int x = e - 2; x > i; x--)
+                        if (t[x].Is("AS")) return NewTranslator(b, db).ParseTypeInfo(x + 1, e - 1);
             }
         }
         foreach (var r in refs)
@@ -568,18 +481,10 @@ public sealed partial class SqliteEngine
     }
 
     /// <summary>Adds a primary key or unique constraint with its index (a SQLite unique index enforces it).</summary>
-    private void AddKey(Db db, int tableId, KeyDef key, bool creating)
+    private void AddKey(Db db, int tableId, KeyDef key)
     {
         var (schema, schemaId, table) = TableHead(db, tableId);
         var colIds = key.Cols.Select(c => ColumnId(db, tableId, c.Col)).ToList();
-        if (key.Primary)
-        {
-            if (db.Scalar("SELECT COUNT(*) FROM \"sys.indexes\" WHERE object_id = $i AND is_primary_key = 1", ("$i", tableId)) is long p && p > 0)
-                throw new SqlServerError(1779, $"Table '{table}' already has a primary key defined on it.");
-            foreach (var (col, id) in key.Cols.Zip(colIds))
-                if (!creating && db.Scalar("SELECT is_nullable FROM \"sys.columns\" WHERE object_id = $i AND column_id = $c", ("$i", tableId), ("$c", id)) is 1L)
-                    throw new SqlServerError(8111, $"Cannot define PRIMARY KEY constraint on nullable column in table '{table}'.");
-        }
         var name = key.Name ?? SystemName(key.Primary ? "PK" : "UQ", table, db.NextObjectId());
         CheckFreeName(db, schemaId, name);
         var indexId = AddIndexRows(db, tableId, schema, table, name, key.Clustered ?? (key.Primary && !HasClustered(db, tableId)), true, key.Primary, !key.Primary,
@@ -649,13 +554,10 @@ public sealed partial class SqliteEngine
     private static void AddCheck(Db db, int tableId, CheckDef c)
     {
         var (_, schemaId, table) = TableHead(db, tableId);
-        // A check written beside a column belongs to that column; one in the table's list is table-level.
-        var colId = c.Column == null ? 0 : ColumnId(db, tableId, c.Column);
         var id = db.NextObjectId();
-        var name = c.Name ?? SystemName("CK", table, id, c.Column ?? table);
+        var name = c.Name ?? SystemName("CK", table, id, table);
         CheckFreeName(db, schemaId, name);
-        db.AddObject(id, name, schemaId, tableId, "C", ("parent_column_id", colId), ("definition", c.Definition),
-            ("is_not_for_replication", c.NotForReplication ? 1 : 0), ("is_system_named", c.Name == null ? 1 : 0));
+        db.AddObject(id, name, schemaId, tableId, "C", ("parent_column_id", 0), ("definition", c.Definition), ("is_system_named", c.Name == null ? 1 : 0));
     }
 
     private void AddForeignKey(Batch b, Db db, int tableId, FkDef f)
@@ -715,17 +617,10 @@ public sealed partial class SqliteEngine
         (string, string)? filter = null;
         if (k < e && t[k].Is("WHERE"))
         {
-            int f = k + 1, depth = 0;
-            for (; f < e; f++)
-            {
-                if (t[f].IsOp("(")) depth++;
-                else if (t[f].IsOp(")")) depth--;
-                else if (depth == 0 && (t[f].Is("WITH") || t[f].Is("ON"))) break;
-            }
-            filter = (Wrap(t, b.Text, k + 1, f), NewTranslator(b, db).Range(k + 1, f));
-            k = f;
+            filter = (Wrap(t, b.Text, k + 1, e), NewTranslator(b, db).Range(k + 1, e));
+            k = e;
         }
-        if (SkipIndexOptions(t, k, e) != e) throw Translator.Syntax(t[k]);
+        if (k != e) throw Translator.Syntax(t[k]);
         db.InTransaction(() => AddIndexRows(db, table.ObjectId, table.Schema, table.Name, name, clustered, unique, false, false, keys, included, filter));
         return null;
     }
@@ -748,26 +643,12 @@ public sealed partial class SqliteEngine
                 foreach (var (s, x) in Lexer.SplitCommas(t, i + 1, e))
                 {
                     var cons = new Constraints();
-                    if (IsConstraintStart(t[s])) ParseTableConstraint(b, db, s, x, cons, true);
-                    else AddColumn(b, db, table, ParseColumn(b, db, s, x, cons));
-                    foreach (var key in cons.Keys) AddKey(db, table.ObjectId, key, creating: false);
-                    foreach (var d in cons.Defaults) AddDefault(db, table.ObjectId, d);
-                    foreach (var c in cons.Checks) AddCheck(db, table.ObjectId, c);
+                    if (IsConstraintStart(t[s])) ParseTableConstraint(b, db, s, x, cons);
+                    else AddColumn(b, db, table, ParseColumn(b, db, s, x));
+                    if (cons.Keys.Count + cons.Checks.Count > 0) throw Translator.Unsupported("ALTER TABLE ... ADD of a key or check");
                     foreach (var f in cons.ForeignKeys) AddForeignKey(b, db, table.ObjectId, f);
                 }
             });
-            return null;
-        }
-        if ((t[i].Is("CHECK") || t[i].Is("NOCHECK")) && i + 1 < e && t[i + 1].Is("CONSTRAINT"))
-        {
-            var disable = t[i].Is("NOCHECK") ? 1 : 0;
-            foreach (var (s, _) in Lexer.SplitCommas(t, i + 2, e))
-            {
-                var filter = t[s].Is("ALL") ? "" : " AND name = $n";
-                foreach (var view in new[] { "foreign_keys", "check_constraints" })
-                    db.Exec($"UPDATE {Db.Q("sys." + view)} SET is_disabled = $d, is_not_trusted = $d WHERE parent_object_id = $i{filter}",
-                        ("$d", disable), ("$i", table.ObjectId), ("$n", t[s].Value));
-            }
             return null;
         }
         if (t[i].Is("DROP") && i + 1 < e && t[i + 1].Is("CONSTRAINT"))
@@ -786,28 +667,12 @@ public sealed partial class SqliteEngine
 
     private void AddColumn(Batch b, Db db, TableMeta table, ColDef col)
     {
+        if (col.Computed == null) throw Translator.Unsupported("ALTER TABLE ... ADD of a column that is not computed");
         if (table.Columns.Any(c => c.Name.Equals(col.Name, StringComparison.OrdinalIgnoreCase)))
             throw new SqlServerError(2705, $"Column names in each table must be unique. Column name '{col.Name}' in table '{table.FullName}' is specified more than once.");
-        var rows = (long)db.Scalar($"SELECT COUNT(*) FROM {table.Store}")!;
-        if (col.Computed == null && col.Nullable == false && col.Default == null && col.Identity == null && rows > 0)
-            throw new SqlServerError(4901, $"ALTER TABLE only allows columns to be added that can contain nulls, or have a DEFAULT definition specified, or the column being added is an identity or timestamp column, or alternatively if none of the previous conditions are satisfied the table must be empty to allow addition of this column. Column '{col.Name}' cannot be added to non-empty table '{table.Name}' because it does not satisfy these conditions.");
-        if (col.Identity != null && rows > 0) throw Translator.Unsupported("Adding an identity column to a table with rows");
         col.Id = (int)(long)db.Scalar("SELECT MAX(column_id) FROM \"sys.columns\" WHERE object_id = $i", ("$i", table.ObjectId))! + 1;
-        var def = AddColumnRows(b, db, table.ObjectId, col, []);
-        if (col.Computed == null && def.EndsWith(" NOT NULL")) def = def[..^" NOT NULL".Length];
-        db.Exec($"ALTER TABLE {table.Store} ADD COLUMN {def}");
+        db.Exec($"ALTER TABLE {table.Store} ADD COLUMN {AddColumnRows(b, db, table.ObjectId, col, [])}");
         db.Exec("UPDATE \"sys.tables\" SET max_column_id_used = $c WHERE object_id = $i", ("$c", col.Id), ("$i", table.ObjectId));
-        if (col.Default != null)
-        {
-            AddDefault(db, table.ObjectId, new DefaultDef(col.DefaultName, col.Default, col.Name));
-            if (rows > 0 && col.Nullable == false)
-            {
-                var meta = db.Table(table.ObjectId).Columns.First(c => c.Id == col.Id);
-                var tokens = Lexer.Tokenize(col.Default, true);
-                var value = meta.Type.ToStorage(db.Scalar("SELECT " + new Translator(tokens, db, new HashSet<string>(), (x, y) => FindObject(db, x, y)).Range(0, tokens.Count)), col.Name);
-                db.Exec($"UPDATE {table.Store} SET {Db.Q(col.Name)} = $v", ("$v", value));
-            }
-        }
     }
 
     private void DropConstraint(Db db, TableMeta table, string name, bool ifExists)
@@ -852,20 +717,16 @@ public sealed partial class SqliteEngine
             "PROC" or "PROCEDURE" => ("procedure", ["P"]),
             "FUNCTION" => ("function", ["FN", "IF", "TF"]),
             "TRIGGER" => ("trigger", ["TR"]),
-            "INDEX" or "TYPE" or "SCHEMA" => (what.ToLowerInvariant(), Array.Empty<string>()),
             _ => throw Translator.Unsupported("DROP " + what)
         };
         db.InTransaction(() =>
         {
             foreach (var (s, x) in Lexer.SplitCommas(t, i, e))
             {
-                if (what == "INDEX") { DropIndex(b, db, s, x, ifExists); continue; }
                 int k = s;
                 var parts = NewTranslator(b, db).Chain(ref k, x);
                 if (k != x) throw Translator.Syntax(t[k]);
                 var shown = string.Join(".", parts.Where(p => p != ""));
-                if (what == "SCHEMA") { DropSchema(db, parts[^1], ifExists); continue; }
-                if (what == "TYPE") { DropType(db, parts, ifExists); continue; }
                 var found = db.FindObject(parts.Count > 1 && parts[^2] != "" ? parts[^2] : "dbo", parts[^1]);
                 if (found == null || !types.Contains(found.Value.Type))
                 {
@@ -896,66 +757,4 @@ public sealed partial class SqliteEngine
     {
         "U" => "table", "V" => "view", "P" => "procedure", "TR" => "trigger", _ => "function"
     };
-
-    private void DropIndex(Batch b, Db db, int s, int e, bool ifExists)
-    {
-        var t = b.T;
-        int k = s;
-        var parts = NewTranslator(b, db).Chain(ref k, e);
-        TableMeta table;
-        string name;
-        if (k < e && t[k].Is("ON"))
-        {
-            name = parts[^1];
-            table = ResolveTable(b, db, t, k + 1, e);
-        }
-        else
-        {
-            name = parts[^1];
-            table = ResolveTable(b, db, t, s, k - 2);
-        }
-        var rows = db.Rows("SELECT index_id, is_primary_key + is_unique_constraint FROM \"sys.indexes\" WHERE object_id = $i AND name = $n", ("$i", table.ObjectId), ("$n", name));
-        if (rows.Count == 0)
-        {
-            if (ifExists) return;
-            throw new SqlServerError(3701, $"Cannot drop the index '{table.FullName}.{name}', because it does not exist or you do not have permission.", 11, 7);
-        }
-        if ((long)rows[0][1]! > 0) throw new SqlServerError(3723, $"An explicit DROP INDEX is not allowed on index '{table.FullName}.{name}'. It is being used for PRIMARY KEY or UNIQUE KEY constraint enforcement.");
-        var indexId = (long)rows[0][0]!;
-        db.Exec("DELETE FROM \"sys.indexes\" WHERE object_id = $i AND index_id = $x", ("$i", table.ObjectId), ("$x", indexId));
-        db.Exec("DELETE FROM \"sys.index_columns\" WHERE object_id = $i AND index_id = $x", ("$i", table.ObjectId), ("$x", indexId));
-        db.Exec($"DROP INDEX IF EXISTS {Db.Q(table.Schema + "." + table.Name + ":" + name)}");
-        if (indexId == 1) db.Insert("indexes", ("object_id", table.ObjectId), ("name", null), ("index_id", 0), ("type", 0), ("type_desc", "HEAP"));
-    }
-
-    private static void DropSchema(Db db, string name, bool ifExists)
-    {
-        var id = db.SchemaId(name);
-        if (id == null)
-        {
-            if (ifExists) return;
-            throw new SqlServerError(3701, $"Cannot drop the schema '{name}', because it does not exist or you do not have permission.", 11, 5);
-        }
-        if (id < 5 || id >= 16384) throw new SqlServerError(15659, $"Cannot drop schema '{name}'.");
-        if (db.Scalar("SELECT COUNT(*) FROM \"sys.objects\" WHERE schema_id = $s", ("$s", id)) is long n && n > 0
-            || db.Scalar("SELECT COUNT(*) FROM \"sys.types\" WHERE schema_id = $s AND is_user_defined = 1", ("$s", id)) is long m && m > 0)
-            throw new SqlServerError(3729, $"Cannot drop schema '{name}' because it is being referenced by object in it.");
-        db.Exec("DELETE FROM \"sys.schemas\" WHERE schema_id = $s", ("$s", id));
-    }
-
-    private static void DropType(Db db, List<string> parts, bool ifExists)
-    {
-        var schema = parts.Count > 1 ? parts[^2] : "dbo";
-        var rows = db.Rows("SELECT t.user_type_id FROM \"sys.types\" t JOIN \"sys.schemas\" s ON s.schema_id = t.schema_id WHERE t.is_user_defined = 1 AND s.name = $s AND t.name = $n",
-            ("$s", schema), ("$n", parts[^1]));
-        if (rows.Count == 0)
-        {
-            if (ifExists) return;
-            throw new SqlServerError(218, $"Could not find the type '{string.Join(".", parts)}'. Either it does not exist or you do not have the necessary permission.");
-        }
-        var user = db.Rows("SELECT o.name FROM \"sys.columns\" c JOIN \"sys.objects\" o ON o.object_id = c.object_id WHERE c.user_type_id = $u", ("$u", rows[0][0]));
-        if (user.Count > 0)
-            throw new SqlServerError(3732, $"Cannot drop type '{string.Join(".", parts)}' because it is being referenced by object '{user[0][0]}'. There may be other objects that reference this type.");
-        db.Exec("DELETE FROM \"sys.types\" WHERE user_type_id = $u", ("$u", rows[0][0]));
-    }
 }

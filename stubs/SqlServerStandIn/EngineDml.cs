@@ -1,4 +1,4 @@
-// Stand-in for SQL Server: INSERT, UPDATE, DELETE, TRUNCATE and bulk loads, with identity values,
+// Stand-in for SQL Server: INSERT, DELETE and bulk loads, with identity values,
 // defaults, NOT NULL and the unique keys answered with the server's errors.
 using Microsoft.Data.Sqlite;
 
@@ -6,18 +6,15 @@ namespace SqlServerStandIn;
 
 public sealed partial class SqliteEngine
 {
-    /// <summary>Stands for DEFAULT in a VALUES list.</summary>
-    private static readonly object DefaultValue = new();
-
     /// <inheritdoc />
-    public void BulkInsert(Session session, string table, IReadOnlyList<string> columns, IReadOnlyList<object?[]> rows, bool keepIdentity)
+    public void BulkInsert(Session session, string table, IReadOnlyList<string> columns, IReadOnlyList<object?[]> rows)
     {
         var b = new Batch(session, states.GetOrCreateValue(session), table, Lexer.Tokenize(table, true), [], _ => { });
         Locked(() =>
         {
             var db = CurrentDb(b);
             var meta = ResolveTable(b, db, b.T);
-            return InsertRows(db, meta, columns.ToList(), rows, keepIdentity, bulk: true);
+            return InsertRows(db, meta, columns.ToList(), rows, bulk: true);
         });
     }
 
@@ -41,28 +38,22 @@ public sealed partial class SqliteEngine
             }
             i = close + 1;
         }
-        if (i < e && t[i].Is("OUTPUT")) throw Translator.Unsupported("INSERT ... OUTPUT");
         var rows = new List<object?[]>();
-        if (i < e && t[i].Is("DEFAULT") && i + 1 < e && t[i + 1].Is("VALUES"))
-        {
-            if (i + 2 != e) throw Translator.Syntax(t[i + 2]);
-            rows.Add([]);
-        }
-        else if (i < e && t[i].Is("VALUES"))
+        if (i < e && t[i].Is("VALUES"))
         {
             var tr = NewTranslator(b, db);
             foreach (var (rs, re) in Lexer.SplitCommas(t, i + 1, e))
             {
                 if (!t[rs].IsOp("(") || Lexer.Match(t, rs, re) != re - 1) throw Translator.Syntax(t[rs]);
                 var exprs = Lexer.SplitCommas(t, rs + 1, re - 1);
-                var sql = "SELECT " + string.Join(", ", exprs.Select(x => x.End - x.Start == 1 && t[x.Start].Is("DEFAULT") ? "NULL" : tr.Range(x.Start, x.End)));
+                var sql = "SELECT " + string.Join(", ", exprs.Select(x => tr.Range(x.Start, x.End)));
                 using var cmd = db.Cmd(sql);
                 Bind(cmd, sql, b.Params);
                 using var r = cmd.ExecuteReader();
                 r.Read();
                 var row = new object?[exprs.Count];
                 for (int k = 0; k < row.Length; k++)
-                    row[k] = exprs[k].End - exprs[k].Start == 1 && t[exprs[k].Start].Is("DEFAULT") ? DefaultValue : r.IsDBNull(k) ? null : r.GetValue(k);
+                    row[k] = r.IsDBNull(k) ? null : r.GetValue(k);
                 rows.Add(row);
             }
         }
@@ -73,27 +64,25 @@ public sealed partial class SqliteEngine
             if (tr.UsesStorage) db.RefreshStorage();
             rows.AddRange(db.Rows(sql, b.Params.Where(p => sql.Contains(p.Key)).Select(p => (p.Key, (object?)p.Value)).ToArray()));
         }
-        else if (i < e && (t[i].Is("EXEC") || t[i].Is("EXECUTE"))) throw Translator.Unsupported("INSERT ... EXEC");
         else throw Translator.Syntax(t[Math.Min(i, e - 1)]);
         if (b.State.FmtOnly) return null;
         if (names.Count == 0)
         {
-            names = table.Columns.Where(c => !c.Computed && !c.Identity && c.Type.Name != "timestamp").Select(c => c.Name).ToList();
-            if (rows.Any(r => r.Length != 0 && r.Length != names.Count))
+            names = table.Columns.Where(c => !c.Computed && !c.Identity).Select(c => c.Name).ToList();
+            if (rows.Any(r => r.Length != names.Count))
                 throw new SqlServerError(213, "Column name or number of supplied values does not match table definition.");
         }
-        foreach (var r in rows.Where(r => r.Length != 0 && r.Length != names.Count))
+        foreach (var r in rows.Where(r => r.Length != names.Count))
             throw r.Length < names.Count
                 ? new SqlServerError(109, "There are more columns in the INSERT statement than values specified in the VALUES clause. The number of values in the VALUES clause must match the number of columns specified in the INSERT statement.", 15)
                 : new SqlServerError(110, "There are fewer columns in the INSERT statement than values specified in the VALUES clause. The number of values in the VALUES clause must match the number of columns specified in the INSERT statement.", 15);
-        var identityInsert = b.State.IdentityInsert is { } ii && ii.Db == db.Name && ii.Table == table.ObjectId;
         var triggers = TriggersOf(db, table.ObjectId);
         CheckTriggers(triggers, "INSERT");
-        if (!triggers.Any(x => x.Events.Contains("INSERT"))) return Count(b, InsertRows(db, table, names, rows, identityInsert, bulk: false));
+        if (!triggers.Any(x => x.Events.Contains("INSERT"))) return Count(b, InsertRows(db, table, names, rows, bulk: false));
         return Count(b, db.InTransaction(() =>
         {
             var before = db.Scalar($"SELECT IFNULL(MAX(rowid), 0) FROM {table.Store}") as long? ?? 0;
-            var count = InsertRows(db, table, names, rows, identityInsert, bulk: false);
+            var count = InsertRows(db, table, names, rows, bulk: false);
             FireInsertTriggers(db, table, before, triggers);
             return count;
         }));
@@ -102,10 +91,11 @@ public sealed partial class SqliteEngine
     private static StatementResult Count(Batch b, long count) => b.State.NoCount ? new StatementResult() : new StatementResult(RowCount: count);
 
     /// <summary>
-    /// Stores rows in a table, all or none: identity values generated (or kept and the generator
-    /// moved past them), defaults for the columns not given, NOT NULL and unique keys checked.
+    /// Stores rows in a table, all or none: identity values generated (or, in a bulk load that lists
+    /// the identity column, kept and the generator moved past them), defaults for the columns not
+    /// given, NOT NULL and unique keys checked.
     /// </summary>
-    private int InsertRows(Db db, TableMeta table, List<string> names, IEnumerable<object?[]> rows, bool keepIdentity, bool bulk)
+    private int InsertRows(Db db, TableMeta table, List<string> names, IEnumerable<object?[]> rows, bool bulk)
     {
         var given = new List<ColumnMeta>();
         foreach (var name in names)
@@ -114,12 +104,8 @@ public sealed partial class SqliteEngine
                 ?? throw new SqlServerError(207, $"Invalid column name '{name}'.");
             if (given.Contains(col)) throw new SqlServerError(264, $"The column name '{col.Name}' is specified more than once in the SET clause or column list of an INSERT. A column cannot be assigned more than one value in the same clause. Modify the clause to make sure that a column is updated only once.");
             if (col.Computed) throw new SqlServerError(271, $"The column \"{col.Name}\" cannot be modified because it is either a computed column or is the result of a UNION operator.");
-            if (col.Type.Name == "timestamp") throw new SqlServerError(273, "Cannot insert an explicit value into a timestamp column. Use INSERT with a column list to exclude the timestamp column, or insert a DEFAULT into the timestamp column.");
-            if (col.Identity && !keepIdentity)
-            {
-                if (bulk) { given.Add(null!); continue; }
+            if (col.Identity && !bulk)
                 throw new SqlServerError(544, $"Cannot insert explicit value for identity column in table '{table.Name}' when IDENTITY_INSERT is set to OFF.");
-            }
             given.Add(col);
         }
         var stored = table.Columns.Where(c => !c.Computed).ToList();
@@ -129,7 +115,6 @@ public sealed partial class SqliteEngine
         var defaults = new Dictionary<int, object>();
         object DefaultOf(ColumnMeta c)
         {
-            if (c.Type.Name == "timestamp") return BitConverter.GetBytes(Interlocked.Increment(ref rowVersion)).Reverse().ToArray();
             if (c.Default == null) return DBNull.Value;
             if (defaults.TryGetValue(c.Id, out var v)) return v;
             var tokens = Lexer.Tokenize(c.Default, true);
@@ -152,10 +137,9 @@ public sealed partial class SqliteEngine
                 for (int k = 0; k < given.Count && k < row.Length; k++)
                 {
                     var col = given[k];
-                    if (col == null) continue;
                     var at = stored.IndexOf(col);
                     var v = row[k];
-                    if (v == DefaultValue || (bulk && v == null && col.Default != null)) continue;
+                    if (bulk && v == null && col.Default != null) continue;
                     var value = col.Type.ToStorage(v, col.Name);
                     CheckLength(db, table, col, value, bulk, k);
                     values[at] = value;
@@ -193,7 +177,7 @@ public sealed partial class SqliteEngine
                 }
                 catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
                 {
-                    throw UniqueError(db, table, ex, stored, values) ?? MapError(ex);
+                    throw UniqueError(db, table, ex) ?? MapError(ex);
                 }
                 count++;
             }
@@ -202,8 +186,6 @@ public sealed partial class SqliteEngine
             return count;
         });
     }
-
-    private long rowVersion = DateTime.UtcNow.Ticks;
 
     private static void CheckLength(Db db, TableMeta table, ColumnMeta col, object value, bool bulk, int ordinal)
     {
@@ -217,7 +199,7 @@ public sealed partial class SqliteEngine
     }
 
     /// <summary>The server's error for a broken primary key, unique constraint or unique index.</summary>
-    private static SqlServerError? UniqueError(Db db, TableMeta table, SqliteException ex, List<ColumnMeta>? stored, object[]? values)
+    private static SqlServerError? UniqueError(Db db, TableMeta table, SqliteException ex)
     {
         var m = ex.Message;
         var at = m.IndexOf("constraint failed: ", StringComparison.Ordinal);
@@ -229,72 +211,11 @@ public sealed partial class SqliteEngine
         foreach (var index in db.UniqueIndexes(table.ObjectId))
         {
             if (!index.Columns.ToHashSet().SetEquals(ids)) continue;
-            var key = "";
-            if (stored != null && values != null)
-            {
-                var parts = index.Columns.Select(id =>
-                {
-                    var k = stored.FindIndex(c => c.Id == id);
-                    var v = k < 0 ? null : TypeInfo.FromStorage(values[k], stored[k].Type.ToColumnType());
-                    return v switch { null => "<NULL>", DateTime d => d.TimeOfDay == TimeSpan.Zero ? d.ToString("yyyy-MM-dd") : d.ToString("yyyy-MM-dd HH:mm:ss.fffffff"), _ => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)!.TrimEnd() };
-                });
-                key = $" The duplicate key value is ({string.Join(", ", parts)}).";
-            }
             return index.Constraint
-                ? new SqlServerError(2627, $"Violation of {(index.Primary ? "PRIMARY KEY" : "UNIQUE KEY")} constraint '{index.Name}'. Cannot insert duplicate key in object '{table.FullName}'.{key}", 14, 1)
-                : new SqlServerError(2601, $"Cannot insert duplicate key row in object '{table.FullName}' with unique index '{index.Name}'.{key}", 14, 1);
+                ? new SqlServerError(2627, $"Violation of {(index.Primary ? "PRIMARY KEY" : "UNIQUE KEY")} constraint '{index.Name}'. Cannot insert duplicate key in object '{table.FullName}'.", 14, 1)
+                : new SqlServerError(2601, $"Cannot insert duplicate key row in object '{table.FullName}' with unique index '{index.Name}'.", 14, 1);
         }
         return null;
-    }
-
-    private StatementResult? Update(Batch b, int s, int e)
-    {
-        var t = b.T;
-        var db = CurrentDb(b);
-        int i = s + 1;
-        if (i < e && t[i].Is("TOP")) throw Translator.Unsupported("UPDATE TOP");
-        int nameStart = i;
-        new Translator(t, db, new HashSet<string>(), (x, y) => null).Chain(ref i, e);
-        var table = ResolveTable(b, db, t, nameStart, i);
-        if (i >= e || !t[i].Is("SET")) throw Translator.Syntax(t[Math.Min(i, e - 1)]);
-        int setEnd = i + 1, depth = 0;
-        for (; setEnd < e; setEnd++)
-        {
-            if (t[setEnd].IsOp("(")) depth++;
-            else if (t[setEnd].IsOp(")")) depth--;
-            else if (depth == 0 && (t[setEnd].Is("WHERE") || t[setEnd].Is("FROM") || t[setEnd].Is("OUTPUT") || t[setEnd].Is("OPTION"))) break;
-        }
-        if (setEnd < e && !t[setEnd].Is("WHERE")) throw Translator.Unsupported("UPDATE ... " + t[setEnd].Value.ToUpperInvariant());
-        var tr = NewTranslator(b, db);
-        var sets = new List<string>();
-        foreach (var (cs, ce) in Lexer.SplitCommas(t, i + 1, setEnd))
-        {
-            int k = cs;
-            var parts = tr.Chain(ref k, ce);
-            if (k >= ce || !t[k].IsOp("=")) throw Translator.Syntax(t[Math.Min(k, ce - 1)]);
-            var col = table.Columns.FirstOrDefault(c => c.Name.Equals(parts[^1], StringComparison.OrdinalIgnoreCase))
-                ?? throw new SqlServerError(207, $"Invalid column name '{parts[^1]}'.");
-            if (col.Identity) throw new SqlServerError(8102, $"Cannot update identity column '{col.Name}'.");
-            if (col.Computed) throw new SqlServerError(271, $"The column \"{col.Name}\" cannot be modified because it is either a computed column or is the result of a UNION operator.");
-            if (k + 2 == ce && t[k + 1].Is("DEFAULT")) throw Translator.Unsupported("UPDATE ... SET column = DEFAULT");
-            sets.Add($"{Db.Q(col.Name)} = STANDIN_CAST({tr.Range(k + 1, ce)}, {Translator.Literal(col.Type.ToString())}, 0)");
-        }
-        CheckTriggers(TriggersOf(db, table.ObjectId), "UPDATE");
-        var sql = $"UPDATE {table.Store} AS {Db.Q(table.Name)} SET {string.Join(", ", sets)}";
-        if (setEnd < e) sql += " WHERE " + tr.Range(setEnd + 1, e);
-        if (b.State.FmtOnly) return null;
-        return Count(b, db.InTransaction(() =>
-        {
-            using var cmd = db.Cmd(sql);
-            Bind(cmd, sql, b.Params);
-            try { return cmd.ExecuteNonQuery(); }
-            catch (SqliteException ex) when (ex.SqliteErrorCode == 19)
-            {
-                throw UniqueError(db, table, ex, null, null) is { } u ? new SqlServerError(u.Number, u.Message, u.Severity, u.State)
-                    : ex.Message.Contains("NOT NULL") ? new SqlServerError(515, $"Cannot insert the value NULL into column '{ex.Message.Split('.')[^1].TrimEnd('\'', '.')}', table '{db.Name}.{table.FullName}'; column does not allow nulls. UPDATE fails.", 16, 2)
-                    : MapError(ex);
-            }
-        }));
     }
 
     private StatementResult? Delete(Batch b, int s, int e)
@@ -302,13 +223,11 @@ public sealed partial class SqliteEngine
         var t = b.T;
         var db = CurrentDb(b);
         int i = s + 1;
-        if (i < e && t[i].Is("TOP")) throw Translator.Unsupported("DELETE TOP");
         if (i < e && t[i].Is("FROM")) i++;
         int nameStart = i;
         new Translator(t, db, new HashSet<string>(), (x, y) => null).Chain(ref i, e);
         var table = ResolveTable(b, db, t, nameStart, i);
-        if (i < e && !t[i].Is("WHERE"))
-            throw t[i].Is("FROM") || t[i].Is("OUTPUT") || t[i].Is("OPTION") ? Translator.Unsupported("DELETE ... " + t[i].Value.ToUpperInvariant()) : Translator.Syntax(t[i]);
+        if (i < e && !t[i].Is("WHERE")) throw Translator.Syntax(t[i]);
         CheckTriggers(TriggersOf(db, table.ObjectId), "DELETE");
         var sql = $"DELETE FROM {table.Store} AS {Db.Q(table.Name)}";
         if (i < e) sql += " WHERE " + NewTranslator(b, db).Range(i + 1, e);
@@ -319,21 +238,5 @@ public sealed partial class SqliteEngine
             Bind(cmd, sql, b.Params);
             return cmd.ExecuteNonQuery();
         }));
-    }
-
-    private StatementResult? Truncate(Batch b, int s, int e)
-    {
-        var t = b.T;
-        if (s + 1 >= e || !t[s + 1].Is("TABLE")) throw Translator.Syntax(t[Math.Min(s + 1, e - 1)]);
-        var db = CurrentDb(b);
-        var table = ResolveTable(b, db, t, s + 2, e);
-        if (db.Scalar("SELECT COUNT(*) FROM \"sys.foreign_keys\" WHERE referenced_object_id = $i AND parent_object_id <> $i", ("$i", table.ObjectId)) is long n && n > 0)
-            throw new SqlServerError(4712, $"Cannot truncate table '{table.FullName}' because it is being referenced by a FOREIGN KEY constraint.");
-        db.InTransaction(() =>
-        {
-            db.Exec($"DELETE FROM {table.Store}");
-            db.Exec("UPDATE \"sys.identity_columns\" SET last_value = NULL WHERE object_id = $i", ("$i", table.ObjectId));
-        });
-        return null;
     }
 }

@@ -22,23 +22,12 @@ public sealed partial class SqliteEngine
             db.Conn.CreateFunction(name, (object?[] args) => Guard(() => f(args.Select(a => a is DBNull ? null : a).ToArray())), deterministic);
 
         Fn("STANDIN_ADD", a => Add(a[0], a[1]));
-        Fn("STANDIN_CAST", a => Cast(db, a[0], (string)a[1]!, Convert.ToInt64(a[2], Inv) != 0));
-        Fn("STANDIN_NOW", a => TypeInfo.FormatDate("datetime2", Convert.ToInt64(a[0], Inv) != 0 ? DateTime.UtcNow : DateTime.Now), false);
-        Fn("STANDIN_NEWID", _ => Guid.NewGuid().ToString("D").ToUpperInvariant(), false);
-        Fn("STANDIN_DATEPART", a => a[1] == null ? null : DatePart((string)a[0]!, Date(a[1]!)));
-        Fn("STANDIN_DATEADD", a => a[1] == null || a[2] == null ? null : DateAdd((string)a[0]!, Convert.ToInt64(a[1], Inv), a[2]!));
-        Fn("STANDIN_DATEDIFF", a => a[1] == null || a[2] == null ? null : DateDiff((string)a[0]!, Date(a[1]!), Date(a[2]!)));
+        Fn("STANDIN_CAST", a => Cast(db, a[0], (string)a[1]!));
+        Fn("STANDIN_NOW", _ => TypeInfo.FormatDate("datetime2", DateTime.Now), false);
         Fn("STANDIN_OBJECT_ID", a => ObjectId(db, a[0] as string, a.Length > 1 ? a[1] as string : null));
-        Fn("STANDIN_DB_ID", a => a[0] is string n && dbIds.TryGetValue(n, out var id) && dbs.ContainsKey(n) ? id : null);
         Fn("STANDIN_DB_NAME", a => dbIds.FirstOrDefault(p => p.Value == Convert.ToInt64(a[0], Inv) && dbs.ContainsKey(p.Key)).Key);
         Fn("STANDIN_DBPROP", a => a[0] is string n && dbs.ContainsKey(n) ? DatabaseProperty(a[1] as string) : null);
-        Fn("STANDIN_SERVERPROP", a => ServerProperty(a[0] as string));
-        Fn("STANDIN_RIGHT", a => a[0] == null || a[1] == null ? null : Right(Convert.ToString(a[0], Inv)!, Convert.ToInt32(a[1], Inv)));
-        Fn("STANDIN_CHARINDEX", a => a[0] == null || a[1] == null ? null : (long)(Convert.ToString(a[1], Inv)!.IndexOf(Convert.ToString(a[0], Inv)!, Math.Max(0, Convert.ToInt32(a[2] ?? 1L, Inv) - 1), StringComparison.OrdinalIgnoreCase) + 1));
         Fn("STANDIN_REPLICATE", a => a[0] == null || a[1] == null ? null : string.Concat(Enumerable.Repeat(Convert.ToString(a[0], Inv), Math.Max(0, Convert.ToInt32(a[1], Inv)))));
-        Fn("STANDIN_REPLACE", a => a[0] == null || a[1] == null || a[2] == null ? null : Convert.ToString(a[1], Inv) is not { Length: > 0 } find ? Convert.ToString(a[0], Inv)
-            : Convert.ToString(a[0], Inv)!.Replace(find, Convert.ToString(a[2], Inv), StringComparison.OrdinalIgnoreCase));
-        Fn("STANDIN_DATALENGTH", a => a[0] switch { null => null, string s => (long)s.Length * 2, byte[] bytes => (long)bytes.Length, _ => 8L });
         Fn("STANDIN_FAIL", a => throw new SqlServerError(50000, (string)a[0]!));
         Fn("STANDIN_CALL", a => CallFunction(db, Convert.ToInt32(a[0], Inv), a[1..]));
         db.Conn.CreateFunction("like", (object? pattern, object? value) => Guard(() => Like(pattern, value, null)), true);
@@ -74,7 +63,6 @@ public sealed partial class SqliteEngine
     {
         if (a == null || b == null) return null;
         if (a is string sa && b is string sb) return sa + sb;
-        if (a is byte[] ba && b is byte[] bb) return ba.Concat(bb).ToArray();
         var x = Number(a);
         var y = Number(b);
         if (x is long lx && y is long ly)
@@ -94,7 +82,7 @@ public sealed partial class SqliteEngine
         _ => throw new SqlServerError(402, "The data types varbinary and int are incompatible in the add operator.")
     };
 
-    private object? Cast(Db db, object? value, string typeText, bool tryOnly)
+    private object? Cast(Db db, object? value, string typeText)
     {
         if (!castTypes.TryGetValue(typeText, out var type))
         {
@@ -103,69 +91,19 @@ public sealed partial class SqliteEngine
             castTypes[typeText] = type;
         }
         if (value == null) return null;
-        try
+        var v = type.ToStorage(value is string s && !type.IsText ? s.Trim() : value, "");
+        if (v is string text && type.MaxLength > 0 && type.IsText)
         {
-            var v = type.ToStorage(value is string s && !type.IsText ? s.Trim() : value, "");
-            if (v is string text && type.MaxLength > 0 && type.IsText)
-            {
-                var chars = type.IsUnicode ? type.MaxLength / 2 : type.MaxLength;
-                if (text.Length > chars) v = text[..chars];
-            }
-            if (v is byte[] bytes && type.MaxLength > 0 && type.IsBinary && (bytes.Length > type.MaxLength || type.Name == "binary"))
-            {
-                Array.Resize(ref bytes, type.MaxLength);
-                v = bytes;
-            }
-            return v is DBNull ? null : v;
+            var chars = type.IsUnicode ? type.MaxLength / 2 : type.MaxLength;
+            if (text.Length > chars) v = text[..chars];
         }
-        catch (SqlServerError) when (tryOnly)
+        if (v is byte[] bytes && type.MaxLength > 0 && type.IsBinary && (bytes.Length > type.MaxLength || type.Name == "binary"))
         {
-            return null;
+            Array.Resize(ref bytes, type.MaxLength);
+            v = bytes;
         }
+        return v is DBNull ? null : v;
     }
-
-    private static DateTime Date(object v) => v is string s ? TypeInfo.ParseDate(s) : throw new SqlServerError(8116, "Argument data type is invalid for argument 2 of the date function.");
-
-    private static string Part(string part) => part.ToLowerInvariant() switch
-    {
-        "yy" or "yyyy" or "year" => "year", "qq" or "q" or "quarter" => "quarter", "mm" or "m" or "month" => "month",
-        "dy" or "y" or "dayofyear" => "dayofyear", "dd" or "d" or "day" => "day", "wk" or "ww" or "week" => "week",
-        "dw" or "w" or "weekday" => "weekday", "hh" or "hour" => "hour", "mi" or "n" or "minute" => "minute",
-        "ss" or "s" or "second" => "second", "ms" or "millisecond" => "millisecond",
-        _ => throw new SqlServerError(155, $"'{part}' is not a recognized datepart option.", 15)
-    };
-
-    private static long DatePart(string part, DateTime d) => Part(part) switch
-    {
-        "year" => d.Year, "quarter" => (d.Month + 2) / 3, "month" => d.Month, "dayofyear" => d.DayOfYear, "day" => d.Day,
-        "week" => Inv.Calendar.GetWeekOfYear(d, CalendarWeekRule.FirstDay, DayOfWeek.Sunday), "weekday" => (long)d.DayOfWeek + 1,
-        "hour" => d.Hour, "minute" => d.Minute, "second" => d.Second, _ => d.Millisecond
-    };
-
-    private static string DateAdd(string part, long n, object v)
-    {
-        var d = Date(v);
-        d = Part(part) switch
-        {
-            "year" => d.AddYears((int)n), "quarter" => d.AddMonths((int)n * 3), "month" => d.AddMonths((int)n),
-            "week" => d.AddDays(n * 7), "hour" => d.AddHours(n), "minute" => d.AddMinutes(n), "second" => d.AddSeconds(n),
-            "millisecond" => d.AddMilliseconds(n), _ => d.AddDays(n)
-        };
-        return TypeInfo.FormatDate(v is string s && s.Trim().Length == 10 && d.TimeOfDay == TimeSpan.Zero ? "date" : "datetime2", d);
-    }
-
-    private static long DateDiff(string part, DateTime a, DateTime b) => Part(part) switch
-    {
-        "year" => b.Year - a.Year,
-        "quarter" => (b.Year - a.Year) * 4 + (b.Month + 2) / 3 - (a.Month + 2) / 3,
-        "month" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-        "week" => (long)(b.Date.AddDays(-(int)b.DayOfWeek) - a.Date.AddDays(-(int)a.DayOfWeek)).TotalDays / 7,
-        "hour" => (long)(new DateTime(b.Ticks - b.Ticks % TimeSpan.TicksPerHour) - new DateTime(a.Ticks - a.Ticks % TimeSpan.TicksPerHour)).TotalHours,
-        "minute" => (long)(new DateTime(b.Ticks - b.Ticks % TimeSpan.TicksPerMinute) - new DateTime(a.Ticks - a.Ticks % TimeSpan.TicksPerMinute)).TotalMinutes,
-        "second" => (long)(new DateTime(b.Ticks - b.Ticks % TimeSpan.TicksPerSecond) - new DateTime(a.Ticks - a.Ticks % TimeSpan.TicksPerSecond)).TotalSeconds,
-        "millisecond" => (long)(b - a).TotalMilliseconds,
-        _ => (long)(b.Date - a.Date).TotalDays
-    };
 
     /// <summary>OBJECT_ID: the id of a schema-scoped object named by one, two or three parts, or NULL.</summary>
     private object? ObjectId(Db db, string? name, string? type)
@@ -188,29 +126,8 @@ public sealed partial class SqliteEngine
         return (long)found.Value.Id;
     }
 
-    private static object? DatabaseProperty(string? prop) => prop?.ToUpperInvariant() switch
-    {
-        "COLLATION" => Db.DefaultCollation,
-        "STATUS" => "ONLINE",
-        "UPDATEABILITY" => "READ_WRITE",
-        "USERACCESS" => "MULTI_USER",
-        "RECOVERY" => "SIMPLE",
-        _ => null
-    };
-
-    private static object? ServerProperty(string? prop) => prop?.ToUpperInvariant() switch
-    {
-        "COLLATION" => Db.DefaultCollation,
-        "PRODUCTVERSION" => "16.0.0.0",
-        "PRODUCTLEVEL" => "RTM",
-        "EDITION" => "SQL Server stand-in (SQLite)",
-        "ENGINEEDITION" => 3L,
-        "MACHINENAME" or "SERVERNAME" or "INSTANCENAME" => "STANDIN",
-        "ISINTEGRATEDSECURITYONLY" or "ISCLUSTERED" or "ISHADRENABLED" or "ISFULLTEXTINSTALLED" => 0L,
-        _ => null
-    };
-
-    private static string Right(string s, int n) => n <= 0 ? "" : n >= s.Length ? s : s[^n..];
+    private static object? DatabaseProperty(string? prop) =>
+        "Collation".Equals(prop, StringComparison.OrdinalIgnoreCase) ? Db.DefaultCollation : throw Translator.Unsupported($"DATABASEPROPERTYEX(..., '{prop}')");
 
     /// <summary>Runs a scalar user function (BEGIN RETURN expression END).</summary>
     private object? CallFunction(Db db, int id, object?[] args)

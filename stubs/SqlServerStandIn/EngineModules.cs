@@ -11,12 +11,10 @@ public sealed partial class SqliteEngine
 
     private static readonly string[] ModuleKinds = ["VIEW", "PROC", "PROCEDURE", "FUNCTION", "TRIGGER"];
 
-    /// <summary>True for CREATE [OR ALTER] / ALTER of a view, procedure, function or trigger at index s.</summary>
+    /// <summary>True for CREATE [OR ALTER] of a view, procedure, function or trigger at index s.</summary>
     private static bool IsModuleStart(List<Token> t, int s)
     {
-        if (s + 1 >= t.Count) return false;
-        if (t[s].Is("ALTER")) return ModuleKinds.Any(t[s + 1].Is);
-        if (!t[s].Is("CREATE")) return false;
+        if (s + 1 >= t.Count || !t[s].Is("CREATE")) return false;
         var k = s + 1;
         if (k + 2 < t.Count && t[k].Is("OR") && t[k + 1].Is("ALTER")) k += 2;
         return ModuleKinds.Any(t[k].Is);
@@ -29,8 +27,8 @@ public sealed partial class SqliteEngine
         var t = b.T;
         var db = CurrentDb(b);
         int i = 1;
-        bool create = t[0].Is("CREATE"), alter = !create;
-        if (create && t[i].Is("OR")) { alter = true; i += 2; }
+        bool alter = false;
+        if (t[i].Is("OR")) { alter = true; i += 2; }
         var kind = t[i].Value.ToUpperInvariant();
         i++;
         var parts = NewTranslator(b, db).Chain(ref i, t.Count);
@@ -83,7 +81,6 @@ public sealed partial class SqliteEngine
         }
         var existing = db.FindObject(schema, name);
         if (existing != null && !alter) throw new SqlServerError(2714, $"There is already an object named '{name}' in the database.");
-        if (existing == null && alter && !create) throw new SqlServerError(208, $"Invalid object name '{schema}.{name}'.");
         if (existing != null && KindOf(existing.Value.Type) != KindOf(type))
             throw new SqlServerError(2010, $"Cannot perform alter on '{schema}.{name}' because it is an incompatible object type.");
         var references = References(db, t, asAt + 1, t.Count, schema, kind == "VIEW", existing?.Id);
@@ -207,7 +204,7 @@ public sealed partial class SqliteEngine
             try
             {
                 var body = new Translator(t, db, parameters.Select(p => p.Item1).ToHashSet(), (x, y) => FindObject(db, x, y));
-                sql = $"SELECT STANDIN_CAST({body.Range(b0 + 1, b1)}, {Translator.Literal(returns.ToString())}, 0)";
+                sql = $"SELECT STANDIN_CAST({body.Range(b0 + 1, b1)}, {Translator.Literal(returns.ToString())})";
             }
             catch (SqlServerError e) { problem = e.Message; }
         }

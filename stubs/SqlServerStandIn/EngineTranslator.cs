@@ -147,19 +147,14 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
                     case "NULL":
                         units.Add(new(U.Primary, "NULL"));
                         continue;
-                    case "CURRENT_TIMESTAMP":
-                        units.Add(new(U.Primary, "STANDIN_NOW(0)"));
-                        continue;
-                    case "CURRENT_USER" or "SESSION_USER" or "USER":
-                        units.Add(new(U.Primary, "'dbo'"));
-                        continue;
                     case "COLLATE":
                         i++;
                         continue;
                     case "WITH" when wasTable && i < end && t[i].IsOp("("):
                         i = Lexer.Match(t, i, end) + 1;
                         continue;
-                    case "INTO" or "APPLY" or "PIVOT" or "UNPIVOT" or "TABLESAMPLE" or "OPTION" or "FOR" or "WITH" or "SYSTEM_USER" or "DEFAULT":
+                    case "INTO" or "APPLY" or "PIVOT" or "UNPIVOT" or "TABLESAMPLE" or "OPTION" or "FOR" or "WITH" or "DEFAULT"
+                        or "CURRENT_TIMESTAMP" or "CURRENT_USER" or "SESSION_USER" or "SYSTEM_USER" or "USER":
                         throw Unsupported(word);
                 }
                 units.Add(new(U.Other, word));
@@ -264,18 +259,7 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
     private string Variable(Token k)
     {
         var name = k.Value.ToUpperInvariant();
-        if (name.StartsWith("@@"))
-            return name switch
-            {
-                "@@TRANCOUNT" or "@@ERROR" => "0",
-                "@@VERSION" => Literal("Microsoft SQL Server stand-in on SQLite " + SQLitePCL.raw.sqlite3_libversion().utf8_to_string()),
-                "@@SERVERNAME" or "@@SERVICENAME" => Literal("STANDIN"),
-                "@@SPID" => "51",
-                "@@LANGUAGE" => Literal("us_english"),
-                "@@MAX_PRECISION" => "38",
-                "@@OPTIONS" => "5496",
-                _ => throw Unsupported(k.Value)
-            };
+        if (name.StartsWith("@@")) return name == "@@TRANCOUNT" ? "0" : throw Unsupported(k.Value);
         if (!parameters.Contains(k.Value.ToLowerInvariant()))
             throw new SqlServerError(137, $"Must declare the scalar variable \"{k.Value}\".", 15, 2);
         return k.Value.ToLowerInvariant();
@@ -293,7 +277,6 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
         var args = open + 1 == close ? [] : Lexer.SplitCommas(t, open + 1, close);
         string A(int n) => n < args.Count ? Range(args[n].Start, args[n].End) : throw new SqlServerError(174, $"The {parts[^1]} function requires {n + 1} argument(s).");
         string All() => string.Join(", ", args.Select(a => Range(a.Start, a.End)));
-        string Part(int n) => Literal(t[args[n].Start].Value.ToLowerInvariant());
         if (parts.Count >= 2 && parts[^2] != "")
         {
             var found = findObject(parts[^2], parts[^1]);
@@ -307,17 +290,8 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
         {
             case "ISNULL": return $"IFNULL({A(0)}, {A(1)})";
             case "COUNT_BIG": return $"COUNT({All()})";
-            case "LEN": return $"LENGTH(RTRIM({A(0)}))";
-            case "DATALENGTH": return $"STANDIN_DATALENGTH({A(0)})";
-            case "SUBSTRING": return $"SUBSTR({A(0)}, {A(1)}, {A(2)})";
-            case "LEFT": return $"SUBSTR({A(0)}, 1, {A(1)})";
-            case "RIGHT": return $"STANDIN_RIGHT({A(0)}, {A(1)})";
-            case "CHARINDEX": return args.Count > 2 ? $"STANDIN_CHARINDEX({A(0)}, {A(1)}, {A(2)})" : $"INSTR({A(1)}, {A(0)})";
             case "REPLICATE": return $"STANDIN_REPLICATE({A(0)}, {A(1)})";
-            case "REPLACE": return $"STANDIN_REPLACE({A(0)}, {A(1)}, {A(2)})";
-            case "SPACE": return $"STANDIN_REPLICATE(' ', {A(0)})";
-            case "IIF": return $"(CASE WHEN {A(0)} THEN {A(1)} ELSE {A(2)} END)";
-            case "CAST" or "TRY_CAST":
+            case "CAST":
                 {
                     int asAt = -1, depth = 0;
                     for (int x = open + 1; x < close && asAt < 0; x++)
@@ -327,31 +301,16 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
                         else if (depth == 0 && t[x].Is("AS")) asAt = x;
                     }
                     if (asAt < 0) throw Syntax(t[close]);
-                    return $"STANDIN_CAST({Range(open + 1, asAt)}, {Literal(TypeText(asAt + 1, close))}, {(name == "CAST" ? 0 : 1)})";
+                    return $"STANDIN_CAST({Range(open + 1, asAt)}, {Literal(TypeText(asAt + 1, close))})";
                 }
-            case "CONVERT" or "TRY_CONVERT":
-                return $"STANDIN_CAST({A(1)}, {Literal(TypeText(args[0].Start, args[0].End))}, {(name == "CONVERT" ? 0 : 1)})";
-            case "GETDATE" or "SYSDATETIME": return "STANDIN_NOW(0)";
-            case "GETUTCDATE" or "SYSUTCDATETIME": return "STANDIN_NOW(1)";
-            case "YEAR" or "MONTH" or "DAY": return $"STANDIN_DATEPART('{name.ToLowerInvariant()}', {A(0)})";
-            case "DATEPART": return $"STANDIN_DATEPART({Part(0)}, {A(1)})";
-            case "DATEADD": return $"STANDIN_DATEADD({Part(0)}, {A(1)}, {A(2)})";
-            case "DATEDIFF": return $"STANDIN_DATEDIFF({Part(0)}, {A(1)}, {A(2)})";
-            case "NEWID" or "NEWSEQUENTIALID": return "STANDIN_NEWID()";
+            case "GETDATE" or "SYSDATETIME": return "STANDIN_NOW()";
             case "OBJECT_ID": return $"STANDIN_OBJECT_ID({All()})";
-            case "OBJECT_NAME": return $"(SELECT name FROM \"sys.objects\" WHERE object_id = ({A(0)}))";
-            case "OBJECT_SCHEMA_NAME": return $"(SELECT s.name FROM \"sys.objects\" o JOIN \"sys.schemas\" s ON s.schema_id = o.schema_id WHERE o.object_id = ({A(0)}))";
             case "SCHEMA_NAME": return args.Count == 0 ? "'dbo'" : $"(SELECT name FROM \"sys.schemas\" WHERE schema_id = ({A(0)}))";
-            case "SCHEMA_ID": return args.Count == 0 ? "1" : $"(SELECT schema_id FROM \"sys.schemas\" WHERE name = ({A(0)}))";
-            case "TYPE_NAME": return $"(SELECT name FROM \"sys.types\" WHERE user_type_id = ({A(0)}))";
             case "DB_NAME": return args.Count == 0 ? Literal(db.Name) : $"STANDIN_DB_NAME({A(0)})";
-            case "DB_ID": return args.Count == 0 ? $"STANDIN_DB_ID({Literal(db.Name)})" : $"STANDIN_DB_ID({A(0)})";
             case "DATABASEPROPERTYEX": return $"STANDIN_DBPROP({A(0)}, {A(1)})";
-            case "SERVERPROPERTY": return $"STANDIN_SERVERPROP({A(0)})";
-            case "USER_NAME": return "'dbo'";
-            case "SCOPE_IDENTITY" or "IDENT_CURRENT" or "FORMAT" or "HASHBYTES" or "ISNUMERIC" or "COLUMNPROPERTY":
-                throw Unsupported(name);
-            default: return $"{name}({All()})";
+            case "COUNT" or "SUM" or "MIN" or "MAX" or "AVG" or "ABS" or "UPPER" or "LOWER" or "LTRIM" or "RTRIM" or "COALESCE" or "NULLIF":
+                return $"{name}({All()})";
+            default: throw new SqlServerError(195, $"'{parts[^1]}' is not a recognized built-in function name.", 15, 10);
         }
     }
 
@@ -473,29 +432,23 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
         if (e - s == 1)
         {
             if (first.Kind == Tk.Number && !first.Text.Contains('.') && long.TryParse(first.Text, out var n) && n <= int.MaxValue) return new(SqlType.Int, 4);
-            if (first.Kind == Tk.Variable && first.Value.StartsWith("@@") && !first.Value.Equals("@@VERSION", StringComparison.OrdinalIgnoreCase)
-                && !first.Value.Equals("@@SERVERNAME", StringComparison.OrdinalIgnoreCase)) return new(SqlType.Int, 4);
+            if (first.Kind == Tk.Variable && first.Value.StartsWith("@@")) return new(SqlType.Int, 4);
             if (first.Kind == Tk.Binary) return new(SqlType.VarBinary, Math.Max(1, first.Value.Length / 2));
             return null;
         }
         if (first.Kind != Tk.Ident || e - s < 3 || !t[s + 1].IsOp("(") || Lexer.Match(t, s + 1, e) != e - 1) return null;
         switch (first.Value.ToUpperInvariant())
         {
-            case "CAST" or "TRY_CAST":
+            case "CAST":
                 for (int x = e - 2; x > s + 1; x--)
                     if (t[x].Is("AS")) return ParseType(x + 1, e - 1);
                 return null;
-            case "CONVERT" or "TRY_CONVERT":
-                var args = Lexer.SplitCommas(t, s + 2, e - 1);
-                return ParseType(args[0].Start, args[0].End);
-            case "COUNT" or "OBJECT_ID" or "SCHEMA_ID" or "LEN" or "CHARINDEX" or "DATALENGTH" or "DATEPART" or "DATEDIFF" or "YEAR" or "MONTH" or "DAY" or "TYPE_ID":
+            case "COUNT" or "OBJECT_ID":
                 return new(SqlType.Int, 4);
             case "COUNT_BIG": return new(SqlType.BigInt, 8);
-            case "DB_ID": return new(SqlType.SmallInt, 2);
-            case "SCHEMA_NAME" or "OBJECT_NAME" or "DB_NAME" or "TYPE_NAME" or "OBJECT_SCHEMA_NAME": return new(SqlType.NVarChar, 256);
-            case "GETDATE" or "GETUTCDATE": return new(SqlType.DateTime, 8);
-            case "SYSDATETIME" or "SYSUTCDATETIME": return new(SqlType.DateTime2, 8, 0, 7);
-            case "NEWID": return new(SqlType.UniqueIdentifier, 16);
+            case "SCHEMA_NAME" or "DB_NAME": return new(SqlType.NVarChar, 256);
+            case "GETDATE": return new(SqlType.DateTime, 8);
+            case "SYSDATETIME": return new(SqlType.DateTime2, 8, 0, 7);
             default: return null;
         }
     }
@@ -511,15 +464,6 @@ internal sealed class Translator(List<Token> t, Db db, ISet<string> parameters, 
             var close = Lexer.Match(t, i, e);
             args.AddRange(Lexer.SplitCommas(t, i + 1, close).Select(a => TypeText(a.Start, a.End)));
             i = close + 1;
-        }
-        if (i < e && parts.Count == 1 && t[i].Kind == Tk.Ident && (t[i].Is("VARYING") || t[i].Is("PRECISION") || t[i].Is("CHAR") || t[i].Is("CHARACTER")))
-        {
-            parts[0] = (parts[0] + " " + t[i].Value).ToLowerInvariant() switch
-            {
-                "double precision" => "float", "char varying" or "character varying" => "varchar",
-                "national char" or "national character" => "nchar", var x => x
-            };
-            i++;
         }
         var type = parts.Count == 1 ? TypeInfo.FromName(parts[0], args) : null;
         type ??= alias?.Invoke(parts.Count > 1 ? parts[^2] : "dbo", parts[^1]);

@@ -26,23 +26,19 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
         ("nchar", 239, 8000, 0, 0), ("xml", 241, -1, 0, 0), ("sysname", 231, 256, 0, 0)
     ];
 
-    public bool IsText => Name is "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext" or "sysname" or "xml";
-    public bool IsUnicode => Name is "nchar" or "nvarchar" or "ntext" or "sysname" or "xml";
-    public bool IsBinary => Name is "binary" or "varbinary" or "image" or "timestamp";
-    public bool IsDate => Name is "date" or "datetime" or "datetime2" or "smalldatetime" or "datetimeoffset" or "time";
+    public bool IsText => Name is "char" or "varchar" or "nchar" or "nvarchar" or "sysname";
+    public bool IsUnicode => Name is "nchar" or "nvarchar" or "sysname";
+    public bool IsBinary => Name is "binary" or "varbinary";
+    public bool IsDate => Name is "date" or "datetime" or "datetime2";
     public bool IsInteger => Name is "bit" or "tinyint" or "smallint" or "int" or "bigint";
-    public bool IsLob => MaxLength == -1 || Name is "text" or "ntext" or "image" or "xml";
+    public bool IsLob => MaxLength == -1;
     /// <summary>Variable-length types take their actual size in a row; the others their max_length.</summary>
-    public bool IsVariable => Name is "varchar" or "nvarchar" or "varbinary" or "text" or "ntext" or "image" or "xml" or "sql_variant" or "sysname";
+    public bool IsVariable => Name is "varchar" or "nvarchar" or "varbinary" or "sysname";
 
     /// <summary>The type of a system type name with its arguments (null for a name that is no system type).</summary>
     public static TypeInfo? FromName(string name, IReadOnlyList<string> args)
     {
-        var lower = name.ToLowerInvariant() switch
-        {
-            "integer" => "int", "dec" => "decimal", "rowversion" => "timestamp", "character" => "char",
-            "national" => "nchar", var x => x
-        };
+        var lower = name.ToLowerInvariant();
         var sys = Array.FindIndex(System, s => s.Name == lower);
         if (sys < 0) return null;
         var (n, id, len, prec, scale) = System[sys];
@@ -70,12 +66,11 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
             case "float":
                 if (A(0, 53) <= 24) { n = "real"; id = 59; len = 4; prec = 24; }
                 break;
-            case "time" or "datetime2" or "datetimeoffset":
+            case "datetime2":
                 scale = (byte)A(0, 7);
                 if (scale > 7) throw new SqlServerError(1002, $"Specified scale {scale} is invalid for '{n}' data type.");
-                var digits = scale == 0 ? 0 : scale + 1;
-                prec = (byte)((n == "time" ? 8 : n == "datetime2" ? 19 : 26) + digits);
-                len = (short)((scale <= 2 ? 3 : scale <= 4 ? 4 : 5) + (n == "time" ? 0 : n == "datetime2" ? 3 : 5));
+                prec = (byte)(19 + (scale == 0 ? 0 : scale + 1));
+                len = (short)((scale <= 2 ? 3 : scale <= 4 ? 4 : 5) + 3);
                 break;
         }
         var userType = n == "sysname" ? 256 : id;
@@ -95,7 +90,7 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
         "char" or "varchar" or "binary" or "varbinary" => $"{Name}({(MaxLength == -1 ? "max" : MaxLength)})",
         "nchar" or "nvarchar" => $"{Name}({(MaxLength == -1 ? "max" : MaxLength / 2)})",
         "decimal" or "numeric" => $"{Name}({Precision},{Scale})",
-        "time" or "datetime2" or "datetimeoffset" => $"{Name}({Scale})",
+        "datetime2" => $"{Name}({Scale})",
         _ => Name
     };
 
@@ -108,27 +103,19 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
         "int" => new(SqlType.Int, 4),
         "bigint" => new(SqlType.BigInt, 8),
         "decimal" or "numeric" => new(SqlType.Decimal, MaxLength, Precision, Scale),
-        "money" => new(SqlType.Decimal, 9, 19, 4),
-        "smallmoney" => new(SqlType.Decimal, 5, 10, 4),
         "float" => new(SqlType.Float, 8),
         "real" => new(SqlType.Real, 4),
         "char" => new(SqlType.Char, MaxLength),
         "varchar" => new(SqlType.VarChar, MaxLength),
-        "text" => new(SqlType.VarChar, -1),
         "nchar" => new(SqlType.NChar, MaxLength),
         "nvarchar" or "sysname" => new(SqlType.NVarChar, MaxLength),
-        "ntext" or "xml" => new(SqlType.NVarChar, -1),
         "binary" => new(SqlType.Binary, MaxLength),
-        "timestamp" => new(SqlType.Binary, 8),
         "varbinary" => new(SqlType.VarBinary, MaxLength),
-        "image" => new(SqlType.VarBinary, -1),
         "date" => new(SqlType.Date, 3),
-        "datetime" or "smalldatetime" => new(SqlType.DateTime, 8),
+        "datetime" => new(SqlType.DateTime, 8),
         "datetime2" => new(SqlType.DateTime2, 8, 0, Scale),
         "uniqueidentifier" => new(SqlType.UniqueIdentifier, 16),
-        "time" => new(SqlType.NVarChar, 32),
-        "datetimeoffset" => new(SqlType.NVarChar, 68),
-        _ => new(SqlType.NVarChar, 8000)
+        _ => throw Translator.Unsupported($"The {Name} type")
     };
 
     /// <summary>
@@ -158,8 +145,7 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
     /// <summary>Bytes a value of a fixed-length type takes in a row.</summary>
     public int FixedSize => Name switch
     {
-        "decimal" or "numeric" or "money" or "smallmoney" => MaxLength,
-        "date" => 3, "time" => 5, "datetime2" => 8, "datetimeoffset" => 10,
+        "date" => 3, "datetime2" => 8,
         _ => Math.Max((int)MaxLength, 1)
     };
 
@@ -195,7 +181,7 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
                         if (d < lo || d > hi) throw new SqlServerError(8115, $"Arithmetic overflow error converting expression to data type {Name}.");
                         return (long)d;
                     }
-                case "decimal" or "numeric" or "money" or "smallmoney":
+                case "decimal" or "numeric":
                     {
                         var d = value switch
                         {
@@ -211,7 +197,7 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
                     }
                 case "float" or "real":
                     return value is string fs ? double.Parse(fs.Trim(), NumberStyles.Float, Inv) : Convert.ToDouble(value, Inv);
-                case "char" or "varchar" or "nchar" or "nvarchar" or "text" or "ntext" or "sysname" or "xml" or "sql_variant":
+                case "char" or "varchar" or "nchar" or "nvarchar" or "sysname":
                     return value switch
                     {
                         string s => s,
@@ -223,7 +209,7 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
                         IFormattable f => f.ToString(null, Inv),
                         _ => value.ToString()!
                     };
-                case "binary" or "varbinary" or "image" or "timestamp":
+                case "binary" or "varbinary":
                     return value switch
                     {
                         byte[] b => b,
@@ -241,27 +227,12 @@ internal sealed record TypeInfo(string Name, byte SystemTypeId, int UserTypeId, 
                         string => throw new SqlServerError(8169, "Conversion failed when converting from a character string to uniqueidentifier."),
                         _ => throw Conversion(value)
                     };
-                case "time":
+                case "date" or "datetime" or "datetime2":
                     {
-                        var ts = value switch { TimeSpan t => t, DateTime d => d.TimeOfDay, string s => ParseDate(s).TimeOfDay, _ => throw Conversion(value) };
-                        return new DateTime(ts.Ticks).ToString("HH:mm:ss.fffffff", Inv);
-                    }
-                case "datetimeoffset":
-                    {
-                        var dto = value switch
-                        {
-                            DateTimeOffset o => o,
-                            DateTime d => new DateTimeOffset(DateTime.SpecifyKind(d, DateTimeKind.Unspecified), TimeSpan.Zero),
-                            string s => DateTimeOffset.Parse(s.Trim(), Inv),
-                            _ => throw Conversion(value)
-                        };
-                        return dto.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", Inv);
-                    }
-                default:
-                    {
-                        var dt = value switch { DateTime d => d, DateTimeOffset o => o.DateTime, string s => ParseDate(s), _ => throw Conversion(value) };
+                        var dt = value switch { DateTime d => d, string s => ParseDate(s), _ => throw Conversion(value) };
                         return FormatDate(Name, dt);
                     }
+                default: throw Translator.Unsupported($"The {Name} type");
             }
         }
         catch (SqlServerError) { throw; }

@@ -22,7 +22,6 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
     private sealed class SessionState
     {
         public bool FmtOnly, NoCount;
-        public (string Db, int Table)? IdentityInsert;
     }
 
     /// <summary>A batch being run: its text, tokens, parameters and where finished statements go.</summary>
@@ -104,7 +103,7 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
         for (int i = 0; i < segments.Count;) Run(b, segments, ref i, true);
     }
 
-    /// <summary>Runs one statement, or an IF with its branches, or a BEGIN ... END block.</summary>
+    /// <summary>Runs one statement, or an IF with its statement, or a BEGIN ... END block.</summary>
     private void Run(Batch b, List<(int Start, int End)> segs, ref int i, bool execute)
     {
         var (s, e) = segs[i];
@@ -115,12 +114,6 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
             if (i >= segs.Count) throw Translator.Syntax(t[e - 1]);
             var cond = execute && Locked(() => Condition(b, s + 1, e));
             Run(b, segs, ref i, execute && cond);
-            if (i < segs.Count && t[segs[i].Start].Is("ELSE") && segs[i].End - segs[i].Start == 1)
-            {
-                i++;
-                if (i >= segs.Count) throw Translator.Syntax(t[^1]);
-                Run(b, segs, ref i, execute && !cond);
-            }
             return;
         }
         if (e - s == 1 && t[s].Is("BEGIN"))
@@ -196,14 +189,12 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
         {
             case "SELECT": return Select(b, s, e);
             case "INSERT": return Insert(b, s, e);
-            case "UPDATE": return Update(b, s, e);
             case "DELETE": return Delete(b, s, e);
-            case "TRUNCATE": return Truncate(b, s, e);
             case "USE": return Use(b, s, e);
             case "SET": return Set(b, s, e);
             case "CREATE" or "ALTER" or "DROP": return Ddl(b, s, e);
             case "EXEC" or "EXECUTE": return Exec(b, s, e);
-            case "PRINT": return null;
+            case "UPDATE" or "TRUNCATE" or "PRINT": throw Translator.Unsupported(word);
             case "BEGIN" or "COMMIT" or "ROLLBACK" or "SAVE": throw Translator.Unsupported("Explicit transactions");
             case "DECLARE": throw Translator.Unsupported("DECLARE (local variables)");
             case "WITH": throw Translator.Unsupported("WITH (common table expressions)");
@@ -330,35 +321,13 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
         return null;
     }
 
-    private static readonly HashSet<string> IgnoredOptions = new(StringComparer.OrdinalIgnoreCase)
-    {
-        "ANSI_WARNINGS", "ANSI_PADDING", "ARITHABORT", "ARITHIGNORE", "CONCAT_NULL_YIELDS_NULL", "NUMERIC_ROUNDABORT", "XACT_ABORT",
-        "ANSI_NULL_DFLT_ON", "ANSI_NULL_DFLT_OFF", "ANSI_DEFAULTS", "IMPLICIT_TRANSACTIONS", "CURSOR_CLOSE_ON_COMMIT", "TEXTSIZE",
-        "LOCK_TIMEOUT", "DATEFORMAT", "DATEFIRST", "LANGUAGE", "DEADLOCK_PRIORITY", "TRANSACTION", "QUERY_GOVERNOR_COST_LIMIT",
-        "NO_BROWSETABLE", "CONTEXT_INFO"
-    };
-
     private StatementResult? Set(Batch b, int s, int e)
     {
         var t = b.T;
         if (s + 1 >= e) throw Translator.Syntax(t[s]);
         if (t[s + 1].Kind == Tk.Variable) throw Translator.Unsupported("SET @variable");
-        if (t[s + 1].Is("IDENTITY_INSERT"))
-        {
-            int i = s + 2;
-            var parts = NewTranslator(b, CurrentDb(b)).Chain(ref i, e);
-            var db = CurrentDb(b);
-            var found = db.FindObject(parts.Count > 1 ? parts[^2] : "dbo", parts[^1]);
-            if (found is not { Type: "U" }) throw new SqlServerError(1088, $"Cannot find the object \"{string.Join(".", parts)}\" because it does not exist or you do not have permissions.");
-            b.State.IdentityInsert = t[e - 1].Is("ON") ? (db.Name, found.Value.Id) : null;
-            return null;
-        }
         var on = t[e - 1].Is("ON");
-        if (!on && !t[e - 1].Is("OFF"))
-        {
-            if (IgnoredOptions.Contains(t[s + 1].Value)) return null;
-            throw Translator.Syntax(t[e - 1]);
-        }
+        if (!on && !t[e - 1].Is("OFF")) throw Translator.Syntax(t[e - 1]);
         foreach (var (os, _) in Lexer.SplitCommas(t, s + 1, e - 1))
         {
             switch (t[os].Value.ToUpperInvariant())
@@ -367,7 +336,6 @@ public sealed partial class SqliteEngine : ISqlEngine, IDisposable
                 case "QUOTED_IDENTIFIER": b.Session.QuotedIdentifier = on; break;
                 case "FMTONLY": b.State.FmtOnly = on; break;
                 case "NOCOUNT": b.State.NoCount = on; break;
-                case var x when IgnoredOptions.Contains(x): break;
                 default: throw Translator.Unsupported($"SET {t[os].Value}");
             }
         }

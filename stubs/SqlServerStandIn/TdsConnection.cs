@@ -226,7 +226,7 @@ internal sealed partial class TdsConnection(Stream stream, ISqlEngine engine, st
         }
         // SqlClient sends no KEEP_IDENTITY option: it lists an identity column only under
         // SqlBulkCopyOptions.KeepIdentity, so the values of a listed identity column are kept.
-        engine.BulkInsert(session!, table, names, rows, keepIdentity: true);
+        engine.BulkInsert(session!, table, names, rows);
         on(new StatementResult(RowCount: rows.Count));
     }
 
