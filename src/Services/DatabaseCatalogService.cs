@@ -24,16 +24,20 @@ public class DatabaseCatalogService
         var result = new List<DatabaseObject>(objects.Count);
         foreach (var o in objects)
         {
-            DatabaseObjectType? type =
-                o.IsTable ? DatabaseObjectType.Table
-                : o.IsView ? DatabaseObjectType.View
-                : o.IsStoredProcedure ? DatabaseObjectType.StoredProcedure
-                : o.IsFunction ? DatabaseObjectType.UserDefinedFunction
-                : o.IsTrigger ? DatabaseObjectType.Trigger
-                : null;
-            if (type.HasValue)
-                result.Add(new DatabaseObject { Schema = o.Schema, Name = o.Name, ObjectType = type.Value });
+            if (TypeOf(o) is { } type)
+                result.Add(new DatabaseObject { Schema = o.Schema, Name = o.Name, ObjectType = type });
         }
         return result;
     }
+
+    /// <summary>
+    /// The object's kind; null for a type_desc the catalog query does not return.
+    /// </summary>
+    public static DatabaseObjectType? TypeOf(DbObjectInfo o) =>
+        o.IsTable ? DatabaseObjectType.Table
+        : o.IsView ? DatabaseObjectType.View
+        : o.IsStoredProcedure ? DatabaseObjectType.StoredProcedure
+        : o.IsFunction ? DatabaseObjectType.UserDefinedFunction
+        : o.IsTrigger ? DatabaseObjectType.Trigger
+        : null;
 }

@@ -363,11 +363,7 @@ public class TransferOrchestrator
         private static string Esc(string identifier) => identifier.Replace("]", "]]");
 
         private static DatabaseObjectType ObjectType(DbObjectInfo o) =>
-            o.IsTable ? DatabaseObjectType.Table
-            : o.IsView ? DatabaseObjectType.View
-            : o.IsStoredProcedure ? DatabaseObjectType.StoredProcedure
-            : o.IsTrigger ? DatabaseObjectType.Trigger
-            : DatabaseObjectType.UserDefinedFunction;
+            DatabaseCatalogService.TypeOf(o) ?? DatabaseObjectType.UserDefinedFunction;
 
         private static DatabaseObjectType ObjectType(ModuleKind kind) => kind switch
         {
