@@ -48,8 +48,13 @@ public class ScriptCommand : AsyncCommand<ScriptSettings>
                 Functions = Path.Combine(settings.OutputFolder, "UserDefinedFunctions"),
                 Triggers = Path.Combine(settings.OutputFolder, "Triggers"),
             };
+            // Scripts left in these folders by an earlier run are removed, so the folders (and
+            // --execute) hold only the objects of this run.
             foreach (var d in new[] { dirs.Schemas, dirs.Udt, dirs.Tables, dirs.Indexes, dirs.ForeignKeys, dirs.DeferredColumns, dirs.Views, dirs.Procedures, dirs.Functions, dirs.Triggers })
+            {
                 Directory.CreateDirectory(d);
+                foreach (var stale in Directory.GetFiles(d, "*.sql")) File.Delete(stale);
+            }
 
             var catalog = new DatabaseCatalogQueryService(source);
             var all = (await catalog.GetAllUserObjectsAsync()).Where(o => filterService.ShouldInclude(o.Name, o.Schema)).ToList();
@@ -62,11 +67,11 @@ public class ScriptCommand : AsyncCommand<ScriptSettings>
 
             foreach (var s in await schemaCatalog.GetSchemasAsync(cancellationToken))
             {
-                // The name is escaped twice: ' is doubled for the N'' literal and ] is doubled for
-                // the bracketed identifier. CREATE SCHEMA is wrapped in EXEC because it must be
-                // the only statement in its batch and cannot sit inside an IF.
+                // ' is doubled for the N'' literal. In the EXEC string, ] is doubled for the bracketed
+                // identifier and then ' for the literal. CREATE SCHEMA is wrapped in EXEC because it
+                // must be the only statement in its batch and cannot sit inside an IF.
                 var schemaSql = $"IF NOT EXISTS (SELECT 1 FROM sys.schemas WHERE name = N'{s.Name.Replace("'", "''")}') " +
-                                $"EXEC('CREATE SCHEMA [{s.Name.Replace("]", "]]")}]')\nGO\n";
+                                $"EXEC('CREATE SCHEMA [{s.Name.Replace("]", "]]").Replace("'", "''")}]')\nGO\n";
                 await File.WriteAllTextAsync(Path.Combine(dirs.Schemas, Sanitize(s.Name + ".sql")), schemaSql, System.Text.Encoding.UTF8, cancellationToken);
             }
 
@@ -75,7 +80,7 @@ public class ScriptCommand : AsyncCommand<ScriptSettings>
             foreach (var u in (await schemaCatalog.GetUserDefinedTypesAsync(cancellationToken)).Where(u => !u.IsTableType))
             {
                 var nullabilitySql = u.IsNullable ? "NULL" : "NOT NULL";
-                var typeSql = $"CREATE TYPE [{u.Schema}].[{u.Name}] FROM {TypeFormatter.FormatUserType(u)} {nullabilitySql};\nGO\n";
+                var typeSql = $"CREATE TYPE [{u.Schema.Replace("]", "]]")}].[{u.Name.Replace("]", "]]")}] FROM {TypeFormatter.FormatUserType(u)} {nullabilitySql};\nGO\n";
                 await File.WriteAllTextAsync(Path.Combine(dirs.Udt, Sanitize($"{u.Schema}.{u.Name}.sql")), typeSql, System.Text.Encoding.UTF8, cancellationToken);
             }
 
@@ -137,7 +142,7 @@ public class ScriptCommand : AsyncCommand<ScriptSettings>
                 await File.WriteAllTextAsync(Path.Combine(baseDir, Sanitize($"{m.Schema}.{m.Name}.sql")), body, System.Text.Encoding.UTF8, cancellationToken);
             }
 
-            AnsiConsole.MarkupLine($"[green]Scripts written to:[/] {Path.GetFullPath(settings.OutputFolder)}");
+            AnsiConsole.MarkupLine($"[green]Scripts written to:[/] {Markup.Escape(Path.GetFullPath(settings.OutputFolder))}");
 
             if (settings.Execute)
             {
@@ -150,7 +155,9 @@ public class ScriptCommand : AsyncCommand<ScriptSettings>
                     UseWindowsAuthentication = string.IsNullOrEmpty(settings.DestUser) && !settings.SqlAuth,
                     Username = settings.DestUser ?? settings.Username,
                     Password = settings.DestPassword ?? settings.Password,
-                    TrustServerCertificate = true,
+                    // Encryption stays optional, but a server that forces it must present a certificate
+                    // that validates.
+                    TrustServerCertificate = false,
                     Encrypt = false
                 };
 

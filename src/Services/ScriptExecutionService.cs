@@ -14,16 +14,17 @@ public partial class ScriptExecutionService : IScriptExecutionService
     /// <summary>
     /// Folder names must match the subfolders written by script generation. Order matters: schemas
     /// and types must exist before the tables that use them, tables before the views and routines
-    /// over them, and data goes last so inserts find their tables.
+    /// over them, functions before the views and procedures that call them, and data goes last so
+    /// inserts find their tables.
     /// </summary>
     private static readonly string[] ExecutionOrder = new[]
     {
         "Schemas",
         "UserDefinedTypes",
         "Tables",
+        "UserDefinedFunctions",
         "Views",
         "StoredProcedures",
-        "UserDefinedFunctions",
         "Triggers",
         "Data"
     };

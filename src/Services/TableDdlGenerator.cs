@@ -48,7 +48,7 @@ public class TableDdlGenerator
 
     public async Task<TableDdlBundle> GenerateAsync(string schema, string tableName, CancellationToken cancellationToken = default)
     {
-        var fullName = $"[{schema}].[{tableName}]";
+        var fullName = $"[{Esc(schema)}].[{Esc(tableName)}]";
         await using var conn = new SqlConnection(_connectionString);
         await conn.OpenAsync(cancellationToken);
 
@@ -281,15 +281,26 @@ ORDER BY s.name, t.name");
             else
                 sb.Append("INDEX ");
 
-            sb.Append($"[{Esc(idx.Name)}] ON [{Esc(schema)}].[{Esc(table)}] (");
-            sb.Append(string.Join(", ", idx.KeyColumns.Select(c => "[" + Esc(c.Name) + "] " + (c.IsDescending ? "DESC" : "ASC"))));
-            sb.Append(')');
-
-            if (idx.IncludedColumns.Count > 0)
+            sb.Append($"[{Esc(idx.Name)}] ON [{Esc(schema)}].[{Esc(table)}]");
+            // A columnstore index keeps its columns as included ones and takes them with no ASC or
+            // DESC and no INCLUDE; a clustered one covers the whole table and names none.
+            if (idx.IsColumnStore)
             {
-                sb.Append(" INCLUDE (");
-                sb.Append(string.Join(", ", idx.IncludedColumns.Select(c => "[" + Esc(c.Name) + "]")));
+                if (!idx.IsClustered)
+                    sb.Append(" (" + string.Join(", ", idx.KeyColumns.Concat(idx.IncludedColumns).Select(c => "[" + Esc(c.Name) + "]")) + ")");
+            }
+            else
+            {
+                sb.Append(" (");
+                sb.Append(string.Join(", ", idx.KeyColumns.Select(c => "[" + Esc(c.Name) + "] " + (c.IsDescending ? "DESC" : "ASC"))));
                 sb.Append(')');
+
+                if (idx.IncludedColumns.Count > 0)
+                {
+                    sb.Append(" INCLUDE (");
+                    sb.Append(string.Join(", ", idx.IncludedColumns.Select(c => "[" + Esc(c.Name) + "]")));
+                    sb.Append(')');
+                }
             }
 
             if (!string.IsNullOrEmpty(idx.FilterDefinition))
@@ -409,11 +420,15 @@ ORDER BY kc.name, ic.key_ordinal", new { objectId })).ToList();
 
     private static async Task<List<CheckConstraintInfo>> GetCheckConstraintsAsync(SqlConnection conn, int objectId)
     {
-        // parent_column_id = 0 keeps only table-level checks. Checks whose parent_column_id is not
-        // 0 are not returned.
-        return (await conn.QueryAsync<CheckConstraintInfo>(@"SELECT name AS [Name], definition AS [Definition], is_not_for_replication AS [IsNotForReplication]
+        // parent_column_id = 0 keeps the table-level checks. The column-level checks follow them:
+        // CREATE TABLE declares those at table level too, which holds the same rule.
+        var checks = (await conn.QueryAsync<CheckConstraintInfo>(@"SELECT name AS [Name], definition AS [Definition], is_not_for_replication AS [IsNotForReplication]
 FROM sys.check_constraints
 WHERE parent_object_id = @objectId AND parent_column_id = 0", new { objectId })).ToList();
+        checks.AddRange(await conn.QueryAsync<CheckConstraintInfo>(@"SELECT name AS [Name], definition AS [Definition], is_not_for_replication AS [IsNotForReplication]
+FROM sys.check_constraints
+WHERE parent_object_id = @objectId AND parent_column_id <> 0", new { objectId }));
+        return checks;
     }
 
     private class IndexRow
@@ -475,7 +490,7 @@ ORDER BY ic.index_id, ic.is_included_column, ic.key_ordinal", new { objectId }))
             Name = i.Name ?? string.Empty,
             Type = i.Type,
             IsUnique = i.IsUnique,
-            IsClustered = i.Type == 1,
+            IsClustered = i.Type is 1 or 5,
             IsColumnStore = i.Type is 5 or 6,
             IsPrimaryKey = i.IsPrimaryKey,
             IsUniqueConstraint = i.IsUniqueConstraint,

@@ -19,7 +19,7 @@ public sealed partial class SqliteEngine
     }
 
     private sealed record KeyDef(string? Name, bool Primary, bool? Clustered, List<(string Col, bool Desc)> Cols);
-    private sealed record CheckDef(string? Name, string Definition);
+    private sealed record CheckDef(string? Name, string Definition, string? Column = null);
     private sealed record FkDef(string? Name, List<string> Cols, List<string> RefName, List<string>? RefCols, string OnDelete, string OnUpdate, bool NotForReplication);
     private sealed record DefaultDef(string? Name, string Definition, string Column);
 
@@ -144,7 +144,7 @@ public sealed partial class SqliteEngine
         foreach (var (es, ee) in Lexer.SplitCommas(t, i + 1, close))
         {
             if (IsConstraintStart(t[es])) ParseTableConstraint(b, db, es, ee, cons);
-            else cols.Add(ParseColumn(b, db, es, ee));
+            else cols.Add(ParseColumn(b, db, es, ee, cons));
         }
         Trailer(t, close + 1, e);
         if (cols.Count == 0) throw new SqlServerError(102, "Incorrect syntax near ')'.", 15);
@@ -191,8 +191,8 @@ public sealed partial class SqliteEngine
     private static bool IsConstraintStart(Token k) =>
         k.Is("CONSTRAINT") || k.Is("PRIMARY") || k.Is("UNIQUE") || k.Is("CHECK") || k.Is("FOREIGN");
 
-    /// <summary>Reads a column definition.</summary>
-    private ColDef ParseColumn(Batch b, Db db, int s, int e)
+    /// <summary>Reads a column definition; a CHECK in it goes to the constraints as the column's own.</summary>
+    private ColDef ParseColumn(Batch b, Db db, int s, int e, Constraints cons)
     {
         var t = b.T;
         var tr = NewTranslator(b, db);
@@ -268,6 +268,14 @@ public sealed partial class SqliteEngine
                     pending = t[k + 1].Value;
                     k += 2;
                     continue;
+                case "CHECK":
+                    {
+                        var close = Lexer.Match(t, k + 1, e);
+                        cons.Checks.Add(new CheckDef(pending, Wrap(t, b.Text, k + 1, close + 1), col.Name));
+                        pending = null;
+                        k = close + 1;
+                        continue;
+                    }
                 case "DEFAULT":
                     {
                         var end = ExpressionEnd(t, k + 1, e);
@@ -497,7 +505,7 @@ public sealed partial class SqliteEngine
 
     /// <summary>Writes sys.indexes and sys.index_columns for an index and, for a unique one, the SQLite index.</summary>
     private int AddIndexRows(Db db, int tableId, string schema, string table, string name, bool clustered, bool unique, bool primary, bool constraint,
-        List<(int Col, bool Desc)> keys, List<int> included, (string Text, string Sql)? filter)
+        List<(int Col, bool Desc)> keys, List<int> included, (string Text, string Sql)? filter, bool columnstore = false)
     {
         if (db.Scalar("SELECT COUNT(*) FROM \"sys.indexes\" WHERE object_id = $i AND name = $n", ("$i", tableId), ("$n", name)) is long n && n > 0)
             throw new SqlServerError(1913, $"The operation failed because an index or statistics with name '{name}' already exists on table '{schema}.{table}'.");
@@ -508,8 +516,8 @@ public sealed partial class SqliteEngine
         }
         int indexId = clustered ? 1 : (int)Math.Max(2, (db.Scalar("SELECT MAX(index_id) FROM \"sys.indexes\" WHERE object_id = $i", ("$i", tableId)) as long? ?? 0) + 1);
         if (clustered) db.Exec("DELETE FROM \"sys.indexes\" WHERE object_id = $i AND index_id = 0", ("$i", tableId));
-        db.Insert("indexes", ("object_id", tableId), ("name", name), ("index_id", indexId), ("type", clustered ? 1 : 2),
-            ("type_desc", clustered ? "CLUSTERED" : "NONCLUSTERED"), ("is_unique", unique ? 1 : 0), ("is_primary_key", primary ? 1 : 0),
+        db.Insert("indexes", ("object_id", tableId), ("name", name), ("index_id", indexId), ("type", (clustered ? 1 : 2) + (columnstore ? 4 : 0)),
+            ("type_desc", (clustered ? "CLUSTERED" : "NONCLUSTERED") + (columnstore ? " COLUMNSTORE" : "")), ("is_unique", unique ? 1 : 0), ("is_primary_key", primary ? 1 : 0),
             ("is_unique_constraint", constraint ? 1 : 0), ("has_filter", filter != null ? 1 : 0), ("filter_definition", filter?.Text));
         int ordinal = 0;
         foreach (var (col, desc) in keys)
@@ -555,9 +563,9 @@ public sealed partial class SqliteEngine
     {
         var (_, schemaId, table) = TableHead(db, tableId);
         var id = db.NextObjectId();
-        var name = c.Name ?? SystemName("CK", table, id, table);
+        var name = c.Name ?? SystemName("CK", table, id, c.Column ?? table);
         CheckFreeName(db, schemaId, name);
-        db.AddObject(id, name, schemaId, tableId, "C", ("parent_column_id", 0), ("definition", c.Definition), ("is_system_named", c.Name == null ? 1 : 0));
+        db.AddObject(id, name, schemaId, tableId, "C", ("parent_column_id", c.Column == null ? 0 : ColumnId(db, tableId, c.Column)), ("definition", c.Definition), ("is_system_named", c.Name == null ? 1 : 0));
     }
 
     private void AddForeignKey(Batch b, Db db, int tableId, FkDef f)
@@ -598,19 +606,37 @@ public sealed partial class SqliteEngine
         if (t[i].Is("UNIQUE")) { unique = true; i++; }
         if (t[i].Is("CLUSTERED")) { clustered = true; i++; }
         else if (t[i].Is("NONCLUSTERED")) i++;
-        if (t[i].Is("COLUMNSTORE")) throw Translator.Unsupported("COLUMNSTORE indexes");
+        bool columnstore = t[i].Is("COLUMNSTORE");
+        if (columnstore) i++;
         if (!t[i].Is("INDEX") || i + 3 >= e || !t[i + 2].Is("ON")) throw Translator.Syntax(t[Math.Min(i, e - 1)]);
         var name = t[i + 1].Value;
         int k = i + 3, nameStart = k;
         NewTranslator(b, db).Chain(ref k, e);
         var table = ResolveTable(b, db, t, nameStart, k);
-        var close = Lexer.Match(t, k, e);
-        var keys = Lexer.SplitCommas(t, k + 1, close).Select(c => (ColumnId(db, table.ObjectId, t[c.Start].Value), c.End - c.Start > 1 && t[c.End - 1].Is("DESC"))).ToList();
-        k = close + 1;
+        var keys = new List<(int, bool)>();
         var included = new List<int>();
-        if (k < e && t[k].Is("INCLUDE"))
+        if (columnstore)
         {
-            close = Lexer.Match(t, k + 1, e);
+            // A columnstore index keeps its columns as included ones, named without ASC or DESC; a
+            // clustered one names none and takes every column of the table.
+            if (clustered)
+                included = db.Rows("SELECT column_id FROM \"sys.columns\" WHERE object_id = $i ORDER BY column_id", ("$i", table.ObjectId)).Select(r => (int)(long)r[0]!).ToList();
+            else
+            {
+                var end = Lexer.Match(t, k, e);
+                included = Lexer.SplitCommas(t, k + 1, end).Select(c => c.End - c.Start == 1 ? ColumnId(db, table.ObjectId, t[c.Start].Value) : throw Translator.Syntax(t[c.Start + 1])).ToList();
+                k = end + 1;
+            }
+        }
+        else
+        {
+            var close = Lexer.Match(t, k, e);
+            keys = Lexer.SplitCommas(t, k + 1, close).Select(c => (ColumnId(db, table.ObjectId, t[c.Start].Value), c.End - c.Start > 1 && t[c.End - 1].Is("DESC"))).ToList();
+            k = close + 1;
+        }
+        if (!columnstore && k < e && t[k].Is("INCLUDE"))
+        {
+            var close = Lexer.Match(t, k + 1, e);
             included = Lexer.SplitCommas(t, k + 2, close).Select(c => ColumnId(db, table.ObjectId, t[c.Start].Value)).ToList();
             k = close + 1;
         }
@@ -621,7 +647,7 @@ public sealed partial class SqliteEngine
             k = e;
         }
         if (k != e) throw Translator.Syntax(t[k]);
-        db.InTransaction(() => AddIndexRows(db, table.ObjectId, table.Schema, table.Name, name, clustered, unique, false, false, keys, included, filter));
+        db.InTransaction(() => AddIndexRows(db, table.ObjectId, table.Schema, table.Name, name, clustered, unique, false, false, keys, included, filter, columnstore));
         return null;
     }
 
@@ -644,7 +670,7 @@ public sealed partial class SqliteEngine
                 {
                     var cons = new Constraints();
                     if (IsConstraintStart(t[s])) ParseTableConstraint(b, db, s, x, cons);
-                    else AddColumn(b, db, table, ParseColumn(b, db, s, x));
+                    else AddColumn(b, db, table, ParseColumn(b, db, s, x, cons));
                     if (cons.Keys.Count + cons.Checks.Count > 0) throw Translator.Unsupported("ALTER TABLE ... ADD of a key or check");
                     foreach (var f in cons.ForeignKeys) AddForeignKey(b, db, table.ObjectId, f);
                 }

@@ -43,14 +43,38 @@ public class ScriptTests
     {
         using var h = new Harness();
         var output = Path.Combine(h.WorkDir, "out");
+        Assert.Equal(0, Harness.Run(h.Source("-o", output).Prepend("script").ToArray()).Code);
 
-        var (code, console) = Harness.Run(h.Source("-o", output, "--execute").Concat(h.Destination()).Prepend("script").ToArray());
+        var (code, console) = Harness.Run(h.Source("-o", output, "--execute", "--exclude", "Sales.vCustomerOrders").Concat(h.Destination()).Prepend("script").ToArray());
         Assert.Equal(0, Harness.Run("script", "-s", h.Server, "--source-db", "TargetDb", "--sql-auth", "-u", "sa", "-p", Harness.Password,
             "-o", Path.Combine(h.WorkDir, "copy")).Code);
 
         Assert.Equal(0, code);
         Assert.Contains("All scripts executed successfully", console);
         Assert.Equal(Files(output), Files(Path.Combine(h.WorkDir, "copy")));
+        Assert.Equal(new object?[] { null }, h.Query("TargetDb", "SELECT OBJECT_ID(N'Sales.vCustomerOrders')"));
+    }
+
+    [Fact]
+    public void ColumnChecksAndColumnstoreIndexesAreScriptedAsTheSourceHasThem()
+    {
+        using var h = new Harness();
+        h.Query("SourceDb", "CREATE TABLE dbo.Reading (ReadingId int NOT NULL, Value int NOT NULL CONSTRAINT CK_Reading_Value CHECK ([Value] > 0))");
+        h.Query("SourceDb", "CREATE CLUSTERED COLUMNSTORE INDEX CCI_Reading ON dbo.Reading");
+        h.Query("SourceDb", "CREATE NONCLUSTERED COLUMNSTORE INDEX NCCI_Product ON dbo.Product (ProductId, Price)");
+        var output = Path.Combine(h.WorkDir, "out");
+
+        var (code, console) = Harness.Run(h.Source("-o", output, "--include", "dbo.Reading", "--include", "dbo.Product", "--execute")
+            .Concat(h.Destination()).Prepend("script").ToArray());
+
+        Assert.Equal(0, code);
+        Assert.Contains("All scripts executed successfully", console);
+        var reading = File.ReadAllText(Path.Combine(output, "Tables", "dbo.Reading.sql"));
+        Assert.Contains("CONSTRAINT [CK_Reading_Value] CHECK ([Value] > 0)", reading);
+        Assert.Contains("CREATE CLUSTERED COLUMNSTORE INDEX [CCI_Reading] ON [dbo].[Reading];", reading);
+        Assert.Contains("CREATE NONCLUSTERED COLUMNSTORE INDEX [NCCI_Product] ON [dbo].[Product] ([ProductId], [Price]);",
+            File.ReadAllText(Path.Combine(output, "Tables", "dbo.Product.sql")));
+        Assert.Equal(new object?[] { "CLUSTERED COLUMNSTORE" }, h.Query("TargetDb", "SELECT type_desc FROM sys.indexes WHERE name = 'CCI_Reading'"));
     }
 
     [Fact]
