@@ -38,10 +38,10 @@ public class CopyRowsCommand : AsyncCommand<CopyRowsSettings>
             return 1;
         }
 
-        console.MarkupLine($"[yellow]Source:[/] {config.Source.Server}/{config.Source.Database}");
-        console.MarkupLine($"[yellow]Destination:[/] {config.Destination.Server}/{config.Destination.Database}");
+        console.MarkupLine($"[yellow]Source:[/] {Markup.Escape($"{config.Source.Server}/{config.Source.Database}")}");
+        console.MarkupLine($"[yellow]Destination:[/] {Markup.Escape($"{config.Destination.Server}/{config.Destination.Database}")}");
         console.MarkupLine($"[yellow]Tables:[/] {config.Tables.Count}");
-        console.MarkupLine($"[yellow]Variables:[/] {(config.Variables.Count == 0 ? "(none)" : string.Join(", ", config.Variables.Select(kv => $"{kv.Key}={kv.Value}")))}");
+        console.MarkupLine($"[yellow]Variables:[/] {(config.Variables.Count == 0 ? "(none)" : Markup.Escape(string.Join(", ", config.Variables.Select(kv => $"{kv.Key}={kv.Value}"))))}");
         console.MarkupLine($"[yellow]Order:[/] {(config.Options.RespectExplicitOrder ? "explicit (as in config)" : "auto (FK topological)")}");
         if (settings.DryRun)
         {

@@ -67,10 +67,11 @@ public class CopyRowsOrchestrator
         }
 
         // Each failing table adds exactly one error here, so FailedObjects equals failed tables.
-        // For example, 10 tables with 3 errors gives 7 successful.
+        // A dry run counts every table, so 10 tables with 3 errors gives 7 successful; a copy
+        // counts only the tables it copied, since the max-errors limit leaves the rest unattempted.
         result.TotalObjects = ordered.Count;
         result.FailedObjects = result.Errors.Count;
-        result.SuccessfulObjects = Math.Max(0, result.TotalObjects - result.FailedObjects);
+        result.SuccessfulObjects = dryRun ? Math.Max(0, result.TotalObjects - result.FailedObjects) : result.Statistics.TablesProcessed;
         result.Duration = stopwatch.Elapsed;
         return result;
     }
@@ -96,7 +97,7 @@ public class CopyRowsOrchestrator
             // Type 'U' matches only user tables, so a view with the given name counts as missing.
             // The name goes in as a parameter.
             cmd.CommandText = "SELECT CASE WHEN OBJECT_ID(@n, 'U') IS NULL THEN 0 ELSE 1 END";
-            cmd.Parameters.AddWithValue("@n", $"[{schema}].[{tableName}]");
+            cmd.Parameters.AddWithValue("@n", $"[{schema.Replace("]", "]]")}].[{tableName.Replace("]", "]]")}]");
             // A null scalar falls back to 0 and is treated as a missing table.
             var exists = Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken) ?? 0) == 1;
             if (!exists)
@@ -162,7 +163,7 @@ public class CopyRowsOrchestrator
             var (schema, tableName) = t.SplitName();
             // The WHERE text is the same one the copy uses, so the count matches what a real run
             // would select.
-            string sql = $"SELECT COUNT_BIG(*) FROM [{schema}].[{tableName}]";
+            string sql = $"SELECT COUNT_BIG(*) FROM [{schema.Replace("]", "]]")}].[{tableName.Replace("]", "]]")}]";
             if (!string.IsNullOrWhiteSpace(t.Where))
             {
                 sql += $" WHERE {t.Where}";
@@ -281,7 +282,7 @@ public class CopyRowsOrchestrator
         CancellationToken cancellationToken)
     {
         // An empty or whitespace filter deletes every row in the destination table.
-        string sql = $"DELETE FROM [{schema}].[{table}]";
+        string sql = $"DELETE FROM [{schema.Replace("]", "]]")}].[{table.Replace("]", "]]")}]";
         if (!string.IsNullOrWhiteSpace(whereClause))
         {
             sql += $" WHERE {whereClause}";

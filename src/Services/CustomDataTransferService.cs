@@ -112,8 +112,8 @@ public class CustomDataTransferService
                 return;
             }
 
-            var columnList = string.Join(", ", columnsToTransfer.Select(c => $"[{c.Name}]"));
-            var selectQuery = $"SELECT {columnList} FROM [{schema}].[{tableName}]";
+            var columnList = string.Join(", ", columnsToTransfer.Select(c => $"[{c.Name.Replace("]", "]]")}]"));
+            var selectQuery = $"SELECT {columnList} FROM [{schema.Replace("]", "]]")}].[{tableName.Replace("]", "]]")}]";
             if (!string.IsNullOrWhiteSpace(whereClause))
             {
                 selectQuery += $" WHERE {whereClause}";
@@ -141,7 +141,7 @@ public class CustomDataTransferService
             // passed, so batches already written can remain if a later batch fails.
             using var bulkCopy = new MsSqlBulkCopy(destConnection, SqlBulkCopyOptions.KeepIdentity, null)
             {
-                DestinationTableName = $"[{schema}].[{tableName}]",
+                DestinationTableName = $"[{schema.Replace("]", "]]")}].[{tableName.Replace("]", "]]")}]",
                 BatchSize = _transferSettings.BatchSize,
                 BulkCopyTimeout = _transferSettings.BulkCopyTimeout
             };

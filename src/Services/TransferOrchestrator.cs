@@ -205,7 +205,7 @@ public class TransferOrchestrator
             {
                 // The statement ScriptCommand writes: CREATE SCHEMA must be alone in its batch.
                 var sql = $"IF NOT EXISTS (SELECT 1 FROM sys.schemas WHERE name = N'{s.Name.Replace("'", "''")}') " +
-                          $"EXEC('CREATE SCHEMA [{s.Name.Replace("]", "]]")}]')";
+                          $"EXEC('CREATE SCHEMA [{s.Name.Replace("]", "]]").Replace("'", "''")}]')";
                 await RunOneAsync(s.Name, DatabaseObjectType.Schema, sql, "Schemas");
             }
 

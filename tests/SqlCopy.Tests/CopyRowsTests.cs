@@ -48,7 +48,8 @@ public class CopyRowsTests
     {
         using var h = Prepared();
         var missingTable = Config(h, "tables:\n  - name: Sales.Customer\n  - name: dbo.Nowhere\n");
-        var badWhere = Config(h, "tables:\n  - name: Sales.Customer\n    where: NoSuchColumn = 1\n  - name: dbo.Region\n");
+        const string badWhereTables = "tables:\n  - name: Sales.Customer\n    where: NoSuchColumn = 1\n  - name: dbo.Region\n";
+        var badWhere = Config(h, badWhereTables);
 
         var (code, output) = Harness.Run("copy-rows", "-c", missingTable);
         Assert.Equal(1, code);
@@ -59,6 +60,9 @@ public class CopyRowsTests
         Assert.Equal(1, code);
         Assert.Contains("Invalid column name 'NoSuchColumn'", output);
         Assert.Equal(new object?[] { 4L }, h.Query("TargetDb", "SELECT COUNT_BIG(*) FROM dbo.Region"));
+        (code, output) = Harness.Run("copy-rows", "-c", Config(h, "options:\n  respectExplicitOrder: true\n  maxErrors: 1\n" + badWhereTables));
+        Assert.Equal(1, code);
+        Assert.Matches(@"Successful\s+│ 0\s", output);
 
         (code, output) = Harness.Run("copy-rows", "-c", Config(h, Tables), "--var", "customerId");
         Assert.Equal(1, code);
