@@ -21,22 +21,22 @@ public class DatabaseCatalogQueryService
     /// <summary>
     /// Gets all user objects: tables, views, stored procedures, and functions.
     /// </summary>
-    public async Task<List<DbObjectInfo>> GetAllUserObjectsAsync()
+    public async Task<List<DbObjectInfo>> GetAllUserObjectsAsync(CancellationToken cancellationToken = default)
     {
         try
         {
             using var connection = new SqlConnection(_connectionString);
-            await connection.OpenAsync();
+            await connection.OpenAsync(cancellationToken);
 
             // is_ms_shipped = 0 excludes system objects. The type codes cover tables, views,
             // procedures, the three function kinds and triggers. Ordering by type groups the
             // results by kind.
-            var results = (await connection.QueryAsync<DbObjectInfo>(
+            var results = (await connection.QueryAsync<DbObjectInfo>(new CommandDefinition(
                 @"SELECT s.name AS [Schema], o.name AS [Name], o.type_desc AS [TypeDesc]
 FROM sys.objects o
 INNER JOIN sys.schemas s ON o.schema_id = s.schema_id
 WHERE o.is_ms_shipped = 0 AND o.type IN ('U','V','P','FN','IF','TF','TR')
-ORDER BY o.type, s.name, o.name")).ToList();
+ORDER BY o.type, s.name, o.name", cancellationToken: cancellationToken))).ToList();
 
             Log.Information("Catalog query returned {Count} user objects", results.Count);
             return results;

@@ -77,8 +77,6 @@ public class DirectTransferService : IDirectTransferService
 
         // Configure destination server connection
         transfer.DestinationServer = destinationSettings.Server;
-        // Encryption and certificate trust settings are not passed to Transfer here; only the
-        // server, database and login are.
         transfer.DestinationDatabase = destinationSettings.Database;
         transfer.DestinationLoginSecure = destinationSettings.UseWindowsAuthentication;
 
@@ -87,6 +85,9 @@ public class DirectTransferService : IDirectTransferService
             transfer.DestinationLogin = destinationSettings.Username;
             transfer.DestinationPassword = destinationSettings.Password;
         }
+        // This connection carries the encryption and certificate trust settings as well; SMO uses
+        // it in place of the server and login above.
+        transfer.DestinationServerConnection = new DatabaseConnectionService().ConnectToServer(destinationSettings).ConnectionContext;
 
         // Configure transfer options
         transfer.CreateTargetDatabase = false;
@@ -113,7 +114,7 @@ public class DirectTransferService : IDirectTransferService
         // The catalog query lists names cheaply; SMO objects are then fetched one by one instead
         // of loading whole collections.
         var catalogService = new DatabaseCatalogQueryService(sourceConnectionSettings);
-        var allCatalogObjects = await catalogService.GetAllUserObjectsAsync();
+        var allCatalogObjects = await catalogService.GetAllUserObjectsAsync(cancellationToken);
 
         // Apply schema filter first to get eligible objects
         var eligibleObjects = allCatalogObjects
@@ -252,10 +253,10 @@ public class DirectTransferService : IDirectTransferService
             // be cancelled.
             await Task.Run(() => { transfer.TransferData(); }, cancellationToken);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // A schema failure is recorded as one error, then rethrown unless ContinueOnError is
-            // set.
+            // set. A cancellation is not a failure and always ends the run.
             result.Errors.Add(new OperationError(
                 "Schema transfer",
                 DatabaseObjectType.Table,
@@ -291,7 +292,8 @@ public class DirectTransferService : IDirectTransferService
                     progress,
                     eligibleTableNames,
                     result,
-                    transferSettings);
+                    transferSettings,
+                    cancellationToken);
             }
         }
         catch (MaxErrorsReachedException)
@@ -300,7 +302,7 @@ public class DirectTransferService : IDirectTransferService
             // result is still returned.
             Log.Warning("Transfer stopped: maximum error count ({MaxErrors}) reached", transferSettings.MaxErrors);
         }
-        catch (Exception ex) when (transferSettings.ContinueOnError)
+        catch (Exception ex) when (transferSettings.ContinueOnError && ex is not OperationCanceledException)
         {
             result.Errors.Add(new OperationError(
                 "Data transfer",
@@ -331,7 +333,8 @@ public class DirectTransferService : IDirectTransferService
         IProgressReporter progress,
         List<(string Schema, string Name)> eligibleTables,
         CopyResult result,
-        TransferSettings transferSettings)
+        TransferSettings transferSettings,
+        CancellationToken cancellationToken)
     {
         // Resolve dependency order for eligible tables
         var fullTableNames = eligibleTables.Select(t => $"{t.Schema}.{t.Name}").ToList();
@@ -339,7 +342,7 @@ public class DirectTransferService : IDirectTransferService
         var resolver = new DependencyResolver(sourceSettings);
         // Tables are copied in dependency order, so referenced tables are filled before the tables
         // that point to them.
-        var orderedTables = await resolver.GetTableOrderAsync(fullTableNames);
+        var orderedTables = await resolver.GetTableOrderAsync(fullTableNames, cancellationToken);
 
         // Build lookup by full name
         var nameLookup = eligibleTables.ToDictionary(
@@ -352,6 +355,8 @@ public class DirectTransferService : IDirectTransferService
 
         foreach (var fullName in orderedTables)
         {
+            // A cancellation stops the copy before the next table.
+            cancellationToken.ThrowIfCancellationRequested();
             // Names from the resolver that are not in the eligible set are skipped, and the lookup
             // ignores case.
             if (!nameLookup.TryGetValue(fullName, out var tableInfo))
