@@ -81,7 +81,7 @@ public class ListObjectsCommand : AsyncCommand<ListSettings>
                 if (filterService.ShouldInclude(obj.Name, obj.Schema))
                 {
                     var typeString = FormatType(obj.ObjectType);
-                    objectsTable.AddRow(obj.Schema, obj.Name, typeString);
+                    objectsTable.AddRow(Markup.Escape(obj.Schema), Markup.Escape(obj.Name), typeString);
                     totalObjects++;
                 }
             }
@@ -177,8 +177,8 @@ public class ListObjectsCommand : AsyncCommand<ListSettings>
         {
             table.AddRow(
                 rank.ToString(),
-                stat.Schema,
-                stat.TableName,
+                Markup.Escape(stat.Schema),
+                Markup.Escape(stat.TableName),
                 stat.RowCount.ToString("N0"),
                 FormatSize(stat.DataSizeKB),
                 FormatSize(stat.IndexSizeKB),
