@@ -1,7 +1,4 @@
 using Microsoft.Data.SqlClient;
-using MsSqlConnection = Microsoft.Data.SqlClient.SqlConnection;
-using MsSqlCommand = Microsoft.Data.SqlClient.SqlCommand;
-using MsSqlBulkCopy = Microsoft.Data.SqlClient.SqlBulkCopy;
 using Serilog;
 using SqlCopy.Configuration;
 
@@ -122,15 +119,15 @@ public class CustomDataTransferService
             var sourceConnectionString = BuildConnectionString(_sourceSettings);
             var destConnectionString = BuildConnectionString(_destSettings);
 
-            using var sourceConnection = new MsSqlConnection(sourceConnectionString);
-            using var destConnection = new MsSqlConnection(destConnectionString);
+            using var sourceConnection = new SqlConnection(sourceConnectionString);
+            using var destConnection = new SqlConnection(destConnectionString);
             side = "Source";
             await sourceConnection.OpenAsync();
             side = "Destination";
             await destConnection.OpenAsync();
 
             side = "Source";
-            using var command = new MsSqlCommand(selectQuery, sourceConnection)
+            using var command = new SqlCommand(selectQuery, sourceConnection)
             {
                 CommandTimeout = _transferSettings.BulkCopyTimeout
             };
@@ -139,7 +136,7 @@ public class CustomDataTransferService
             side = "Destination";
             // KeepIdentity inserts source identity values unchanged. No external transaction is
             // passed, so batches already written can remain if a later batch fails.
-            using var bulkCopy = new MsSqlBulkCopy(destConnection, SqlBulkCopyOptions.KeepIdentity, null)
+            using var bulkCopy = new SqlBulkCopy(destConnection, SqlBulkCopyOptions.KeepIdentity, null)
             {
                 DestinationTableName = $"[{schema.Replace("]", "]]")}].[{tableName.Replace("]", "]]")}]",
                 BatchSize = _transferSettings.BatchSize,
@@ -289,7 +286,7 @@ public class CustomDataTransferService
             InitialCatalog = settings.Database,
             ConnectTimeout = settings.ConnectionTimeout,
             TrustServerCertificate = settings.TrustServerCertificate,
-            Encrypt = (SqlConnectionEncryptOption)settings.Encrypt
+            Encrypt = settings.Encrypt
         };
         // With Windows authentication, Username and Password are not used.
         if (settings.UseWindowsAuthentication)

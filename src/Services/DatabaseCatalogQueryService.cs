@@ -57,7 +57,7 @@ ORDER BY o.type, s.name, o.name", cancellationToken: cancellationToken))).ToList
             InitialCatalog = settings.Database,
             ConnectTimeout = settings.ConnectionTimeout,
             TrustServerCertificate = settings.TrustServerCertificate,
-            Encrypt = (SqlConnectionEncryptOption)settings.Encrypt
+            Encrypt = settings.Encrypt
         };
 
         if (settings.UseWindowsAuthentication)
