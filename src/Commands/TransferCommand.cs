@@ -157,7 +157,7 @@ public class TransferCommand : AsyncCommand<TransferSettings>
         {
             // The message is escaped because exception text may contain square brackets that
             // Spectre would parse as markup.
-            AnsiConsoleExtensions.MarkupLine(console, $"[red]Error:[/] {Markup.Escape(ex.Message)}");
+            console.MarkupLine($"[red]Error:[/] {Markup.Escape(ex.Message)}");
             if (settings.Verbose)
                 console.WriteException(ex);
             return 1;
