@@ -237,12 +237,11 @@ public class DirectTransferService : IDirectTransferService
         progress.ReportPhase("Transferring schema...", objectCount);
 
         var schemaProgress = 0;
-        // The discard parameter is actually used as the event args; the counter advances on every
-        // event, so it can go above objectCount.
-        transfer.DataTransferEvent += (sender, _) =>
+        // The counter advances on every event, so it can go above objectCount.
+        transfer.DataTransferEvent += (sender, e) =>
         {
             progress.ReportProgress(
-                $"{_.DataTransferEventType}: object {++schemaProgress}/{objectCount}",
+                $"{e.DataTransferEventType}: object {++schemaProgress}/{objectCount}",
                 schemaProgress,
                 objectCount);
         };
