@@ -30,7 +30,7 @@ public partial class ScriptExecutionService : IScriptExecutionService
     };
 
     public async Task<CopyResult> ExecuteScriptsAsync(
-        Microsoft.SqlServer.Management.Smo.Server destinationServer,
+        Server destinationServer,
         string databaseName,
         string scriptsFolder,
         bool continueOnError,
@@ -46,7 +46,7 @@ public partial class ScriptExecutionService : IScriptExecutionService
         // scripts run over whatever objects it already holds.
         if (database == null)
         {
-            database = new Microsoft.SqlServer.Management.Smo.Database(destinationServer, databaseName);
+            database = new Database(destinationServer, databaseName);
             database.Create();
         }
 
@@ -102,50 +102,42 @@ public partial class ScriptExecutionService : IScriptExecutionService
         return result;
     }
 
-    private static async Task ExecuteScriptFileAsync(Microsoft.SqlServer.Management.Smo.Database database, string scriptFile, CancellationToken cancellationToken)
+    private static async Task ExecuteScriptFileAsync(Database database, string scriptFile, CancellationToken cancellationToken)
     {
         // Read sharing lets other readers open the file while it runs.
-        var fileStream = new FileStream(scriptFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-        
-        try
-        {
-            using var reader = new StreamReader(fileStream, Encoding.UTF8);
-            var batchBuilder = new StringBuilder();
+        await using var fileStream = new FileStream(scriptFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var reader = new StreamReader(fileStream, Encoding.UTF8);
+        var batchBuilder = new StringBuilder();
 
-            while (true)
+        while (true)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var line = await reader.ReadLineAsync();
+            if (line == null) break;
+
+            // Check for GO separator
+            if (IsGoBatchSeparator(line))
             {
-                cancellationToken.ThrowIfCancellationRequested();
-                var line = await reader.ReadLineAsync();
-                if (line == null) break;
-
-                // Check for GO separator
-                if (IsGoBatchSeparator(line))
-                {
-                    // GO is a client-side separator the server does not accept, so each batch
-                    // between separators is sent on its own and the GO line itself is never sent.
-                    ExecuteBatch(database, batchBuilder);
-                    batchBuilder.Clear();
-                }
-                else
-                {
-                    batchBuilder.AppendLine(line);
-                }
+                // GO is a client-side separator the server does not accept, so each batch
+                // between separators is sent on its own and the GO line itself is never sent.
+                ExecuteBatch(database, batchBuilder);
+                batchBuilder.Clear();
             }
+            else
+            {
+                batchBuilder.AppendLine(line);
+            }
+        }
 
-            // Execute remaining batch
-            ExecuteBatch(database, batchBuilder);
-        }
-        finally
-        {
-            await fileStream.DisposeAsync();
-        }
+        // Execute remaining batch
+        ExecuteBatch(database, batchBuilder);
     }
 
     /// <summary>
     /// Empty or whitespace-only batches are skipped, such as the blank text between two GO lines or
     /// after the last one.
     /// </summary>
-    private static void ExecuteBatch(Microsoft.SqlServer.Management.Smo.Database database, StringBuilder batchBuilder)
+    private static void ExecuteBatch(Database database, StringBuilder batchBuilder)
     {
         if (batchBuilder.Length == 0)
             return;
