@@ -14,7 +14,7 @@ public class ManifestService
     /// </summary>
     public async Task<List<ManifestEntry>> GenerateManifestAsync(ConnectionSettings connectionSettings, ManifestAction defaultAction = ManifestAction.Structure)
     {
-        var statsService = new Services.TableStatisticsService(connectionSettings);
+        var statsService = new TableStatisticsService(connectionSettings);
         var allTables = await statsService.GetAllTableStatisticsAsync();
         return allTables
             .Select(s => new ManifestEntry
