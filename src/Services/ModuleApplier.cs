@@ -18,17 +18,17 @@ public class ModuleApplier
     private const string FailedDumpDir = "failed-modules";
 
     private readonly TsqlBatchExecutor _executor;
-    private readonly int _maxRetries;
+    private readonly int _maxPasses;
     private readonly bool _useCreateOrAlter;
 
     /// <summary>
-    /// maxRetries is the number of passes. At 0 or below, nothing is applied and nothing is
-    /// recorded as failed.
+    /// At most maxPasses passes are run. At 0 or below, nothing is applied and nothing is recorded
+    /// as failed.
     /// </summary>
-    public ModuleApplier(TsqlBatchExecutor executor, int maxRetries = 5, bool useCreateOrAlter = false)
+    public ModuleApplier(TsqlBatchExecutor executor, int maxPasses = 5, bool useCreateOrAlter = false)
     {
         _executor = executor;
-        _maxRetries = maxRetries;
+        _maxPasses = maxPasses;
         _useCreateOrAlter = useCreateOrAlter;
     }
 
@@ -41,7 +41,7 @@ public class ModuleApplier
         var pending = modules.ToList();
         var pass = 0;
 
-        while (pass < _maxRetries && pending.Count > 0)
+        while (pass < _maxPasses && pending.Count > 0)
         {
             var lastCount = pending.Count;
             var nextPending = new List<ModuleDefinition>();
@@ -62,7 +62,7 @@ public class ModuleApplier
                     // A failing module is queued for the next pass. It is recorded in Failed only
                     // on the last allowed pass, so earlier failures leave no trace in the result.
                     nextPending.Add(module);
-                    if (pass == _maxRetries - 1)
+                    if (pass == _maxPasses - 1)
                     {
                         DumpFailedScript(module, script, ex);
                         result.Failed.Add((module, ex));
@@ -75,7 +75,7 @@ public class ModuleApplier
             // An unchanged pending count means this pass created nothing. Further passes would
             // fail the same way, so the remaining modules get one immediate attempt and the loop
             // ends.
-            if (pending.Count == lastCount && pass < _maxRetries - 1)
+            if (pending.Count == lastCount && pass < _maxPasses - 1)
             {
                 // No progress in this pass; make one final attempt and record what still fails
                 Log.Warning("Retry pass {Pass}: no progress, {Remaining} modules still failing", pass + 1, pending.Count);
