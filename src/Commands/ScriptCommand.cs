@@ -3,7 +3,6 @@ using SqlCopy.Services;
 using Microsoft.Data.SqlClient;
 using Spectre.Console;
 using Spectre.Console.Cli;
-using YamlDotNet.Serialization;
 
 namespace SqlCopy.Commands;
 

@@ -1,7 +1,6 @@
 using Spectre.Console;
 using Spectre.Console.Cli;
 using SqlCopy.Services;
-using SqlCopy.Filtering;
 using SqlCopy.Models;
 
 namespace SqlCopy.Commands;

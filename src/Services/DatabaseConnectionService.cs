@@ -1,6 +1,5 @@
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
-using SqlCopy.Configuration;
 using ConnectionSettings = SqlCopy.Configuration.ConnectionSettings;
 using SqlCopy.Services.Interfaces;
 

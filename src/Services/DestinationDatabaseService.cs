@@ -1,7 +1,6 @@
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Serilog;
-using SqlCopy.Configuration;
 using ConnectionSettings = SqlCopy.Configuration.ConnectionSettings;
 
 namespace SqlCopy.Services;

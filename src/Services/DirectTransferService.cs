@@ -3,7 +3,6 @@ using Serilog;
 using SqlCopy.Configuration;
 using SqlCopy.Models;
 using SqlCopy.Services.Interfaces;
-using System.Linq;
 
 namespace SqlCopy.Services;
 

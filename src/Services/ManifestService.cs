@@ -1,8 +1,6 @@
-using System.Data;
 using System.Globalization;
 using SqlCopy.Configuration;
 using SqlCopy.Models;
-using Microsoft.Data.SqlClient;
 using Serilog;
 
 namespace SqlCopy.Services;

@@ -1,9 +1,3 @@
-using SqlCopy.Configuration;
-using SqlCopy.Models;
-using Microsoft.Data.SqlClient;
-using Serilog;
-using Spectre.Console;
-
 namespace SqlCopy.Services;
 
 /// <summary>

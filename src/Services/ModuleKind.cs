@@ -1,5 +1,3 @@
-using Microsoft.Data.SqlClient;
-
 namespace SqlCopy.Services;
 
 /// <summary>

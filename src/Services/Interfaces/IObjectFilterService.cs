@@ -1,5 +1,4 @@
 using SqlCopy.Models;
-using SqlCopy.Filtering;
 
 namespace SqlCopy.Services.Interfaces;
 
