@@ -116,8 +116,8 @@ public class CustomDataTransferService
                 selectQuery += $" WHERE {whereClause}";
             }
 
-            var sourceConnectionString = BuildConnectionString(_sourceSettings);
-            var destConnectionString = BuildConnectionString(_destSettings);
+            var sourceConnectionString = ConnectionFactory.BuildConnectionString(_sourceSettings);
+            var destConnectionString = ConnectionFactory.BuildConnectionString(_destSettings);
 
             using var sourceConnection = new SqlConnection(sourceConnectionString);
             using var destConnection = new SqlConnection(destConnectionString);
@@ -276,29 +276,6 @@ public class CustomDataTransferService
         if (tableList.Count == 0) return false;
         var fullName = $"{schema}.{tableName}";
         return tableList.Contains(fullName) || tableList.Contains(tableName);
-    }
-
-    private static string BuildConnectionString(ConnectionSettings settings)
-    {
-        var builder = new SqlConnectionStringBuilder
-        {
-            DataSource = settings.Server,
-            InitialCatalog = settings.Database,
-            ConnectTimeout = settings.ConnectionTimeout,
-            TrustServerCertificate = settings.TrustServerCertificate,
-            Encrypt = settings.Encrypt
-        };
-        // With Windows authentication, Username and Password are not used.
-        if (settings.UseWindowsAuthentication)
-        {
-            builder.IntegratedSecurity = true;
-        }
-        else
-        {
-            builder.UserID = settings.Username;
-            builder.Password = settings.Password;
-        }
-        return builder.ConnectionString;
     }
 }
 

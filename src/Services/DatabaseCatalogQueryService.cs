@@ -15,7 +15,7 @@ public class DatabaseCatalogQueryService
 
     public DatabaseCatalogQueryService(ConnectionSettings settings)
     {
-        _connectionString = BuildConnectionString(settings);
+        _connectionString = ConnectionFactory.BuildConnectionString(settings);
     }
 
     /// <summary>
@@ -47,30 +47,6 @@ ORDER BY o.type, s.name, o.name", cancellationToken: cancellationToken))).ToList
             Log.Error(ex, "Error querying database catalog");
             throw;
         }
-    }
-
-    private static string BuildConnectionString(ConnectionSettings settings)
-    {
-        var builder = new SqlConnectionStringBuilder
-        {
-            DataSource = settings.Server,
-            InitialCatalog = settings.Database,
-            ConnectTimeout = settings.ConnectionTimeout,
-            TrustServerCertificate = settings.TrustServerCertificate,
-            Encrypt = settings.Encrypt
-        };
-
-        if (settings.UseWindowsAuthentication)
-        {
-            builder.IntegratedSecurity = true;
-        }
-        else
-        {
-            builder.UserID = settings.Username;
-            builder.Password = settings.Password;
-        }
-
-        return builder.ConnectionString;
     }
 }
 

@@ -15,7 +15,7 @@ public class TableStatisticsService
 
     public TableStatisticsService(ConnectionSettings settings)
     {
-        _connectionString = BuildConnectionString(settings);
+        _connectionString = ConnectionFactory.BuildConnectionString(settings);
     }
 
     /// <summary>
@@ -160,32 +160,6 @@ public class TableStatisticsService
         return allStats.Where(s =>
             (maxRows.HasValue && s.RowCount > maxRows.Value) ||
             (maxSizeKB.HasValue && s.TotalSizeKB > maxSizeKB.Value)).ToList();
-    }
-
-    private static string BuildConnectionString(ConnectionSettings settings)
-    {
-        var builder = new SqlConnectionStringBuilder
-        {
-            DataSource = settings.Server,
-            InitialCatalog = settings.Database,
-            ConnectTimeout = settings.ConnectionTimeout,
-            TrustServerCertificate = settings.TrustServerCertificate,
-            Encrypt = settings.Encrypt
-        };
-
-        // With Windows authentication, Username and Password are not put into the connection
-        // string.
-        if (settings.UseWindowsAuthentication)
-        {
-            builder.IntegratedSecurity = true;
-        }
-        else
-        {
-            builder.UserID = settings.Username;
-            builder.Password = settings.Password;
-        }
-
-        return builder.ConnectionString;
     }
 
     /// <summary>
